@@ -1,4 +1,4 @@
-using System.IO; using BrileTec.Shared.IO; using System.Security.Cryptography;
+using System.IO; using System.Reflection.Metadata; using BrileTec.Shared.IO; using System.Security.Cryptography;
 using System.Text.Json; using System.Text.Json.Nodes; using BrileTec.Shared.Diagnostics;
 namespace BrileTec.Launcher;
 

@@ -29,7 +29,7 @@ internal static class ClientZipCache
         Action<bool>? beforeDownload = null)
     {
         // Set only after a cached zip failed verification; it is passed to beforeDownload and
-        // decides between Redownloaded and Downloaded.
+        // decides between CachedBadRefetched and Downloaded.
         var cachedWasBad = false;
         if (File.Exists(zipPath))
         {
@@ -67,7 +67,7 @@ internal static class ClientZipCache
         }
 
         return new ClientZipResult(
-            cachedWasBad ? ClientZipOutcome.Redownloaded : ClientZipOutcome.Downloaded, zipPath, null);
+            cachedWasBad ? ClientZipOutcome.CachedBadRefetched : ClientZipOutcome.Downloaded, zipPath, null);
     }
 
     /// <summary>

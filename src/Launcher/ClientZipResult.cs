@@ -7,7 +7,7 @@ namespace BrileTec.Launcher;
 internal sealed record ClientZipResult(ClientZipOutcome Outcome, string? ZipPath, string? Error)
 {
     /// <summary>
-    /// Success depends only on ZipPath, so the Cached, Downloaded and Redownloaded outcomes count
+    /// Success depends only on ZipPath, so the Cached, Downloaded and CachedBadRefetched outcomes count
     /// as success and every other outcome as failure.
     /// </summary>
     public bool Success => ZipPath is not null;

@@ -3,7 +3,7 @@ namespace BrileTec.Launcher;
 /// <summary>
 /// The console presentation of the launcher, backed by the existing <see cref="LauncherUi"/> console
 /// primitives. Launcher decisions should reach the user through an <see cref="ILauncherView"/>, with
-/// <see cref="LauncherView"/> (the WinForms GUI) as the richer implementation and this console adapter
+/// <see cref="WebViewUi"/> (the WinForms GUI) as the richer implementation and this console adapter
 /// behind it.
 /// </summary>
 internal sealed class ConsoleView : ILauncherView

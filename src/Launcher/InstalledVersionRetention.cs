@@ -164,6 +164,46 @@ internal static partial class InstalledVersionRetention
         state.SourceHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
         return state;
     }
+    /// <summary>
+    /// Removes an old version directory only as its inventory allows: never the current or previous
+    /// version, never while a retain marker or launch hold is present, and never when the tree holds
+    /// player data, an unrecorded or changed file, or an inventory path that is not canonical.
+    /// Everything is checked before the first delete.
+    /// </summary>
+    private static void DeleteValidated(InstallLayout layout, string version, string current, string? previous)
+    {
+        if (version.Equals(current, StringComparison.OrdinalIgnoreCase) ||
+            version.Equals(previous, StringComparison.OrdinalIgnoreCase))
+            throw new IOException("Active or rollback version retained.");
+        var directory = layout.VersionDir(version);
+        AssertPlainPath(directory);
+        var state = Read(layout, version);
+        if (File.Exists(Path.Combine(directory, HoldName)) ||
+            Directory.EnumerateFileSystemEntries(directory, ActivePrefix + "*").Any())
+            throw new IOException("Version is held for a launch.");
+        var files = state.Files.Keys.Select(relative => ResolveFile(directory, relative)).ToList();
+        var directories = state.Directories.Select(relative => ResolveFile(directory, relative)).ToList();
+        foreach (var path in EnumeratePlainTree(directory))
+        {
+            var relative = Path.GetRelativePath(directory, path).Replace('\\', '/');
+            if (Directory.Exists(path))
+            {
+                if (!state.Directories.Contains(relative)) throw new IOException("Unrecorded directory " + relative + ".");
+                continue;
+            }
+            if (relative.Equals(InventoryName, StringComparison.OrdinalIgnoreCase)) continue;
+            if (IsPlayerData(relative)) throw new IOException("Player data present: " + relative + ".");
+            using var stream = File.OpenRead(path);
+            if (!state.Files.TryGetValue(relative, out var hash) ||
+                !hash.Equals(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)), StringComparison.OrdinalIgnoreCase))
+                throw new IOException("Unrecorded or changed file " + relative + ".");
+        }
+        foreach (var file in files) if (File.Exists(file)) File.Delete(file);
+        File.Delete(Path.Combine(directory, InventoryName));
+        // Deepest first and never recursive, so a directory that still holds anything stops the delete.
+        foreach (var path in directories.OrderByDescending(p => p.Length)) if (Directory.Exists(path)) Directory.Delete(path);
+        Directory.Delete(directory);
+    }
     private static bool IsVersionLeaf(string value) =>
         value == value.Trim() && SemVer.IsValid(value) && !value.Contains('/') && !value.Contains('\\');
     private static bool IsPlayerData(string relative) =>

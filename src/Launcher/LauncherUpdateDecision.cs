@@ -13,7 +13,7 @@ internal sealed record LauncherUpdateDecision(
     long DownloadSizeBytes)
 {
     public static LauncherUpdateDecision Resolve(
-        string installedVersion,
+        string? installedVersion,
         ClientInstallIdentity? installedIdentity,
         LauncherManifest manifest,
         bool channelChanged = false)
@@ -24,7 +24,7 @@ internal sealed record LauncherUpdateDecision(
         {
             return new LauncherUpdateDecision(
                 LaunchPlan.Install,
-                channelChanged ? LauncherUpdateReason.SelectedChannelChanged : LauncherUpdateReason.FirstInstall,
+                channelChanged ? LauncherUpdateReason.ChannelSwitch : LauncherUpdateReason.FirstInstallation,
                 LauncherDownloadKind.FullClient,
                 size);
         }
@@ -54,7 +54,7 @@ internal sealed record LauncherUpdateDecision(
         // required.
         if (comparison < 0)
             return new LauncherUpdateDecision(
-                manifest.Mandatory == false ? LaunchPlan.Optional : LaunchPlan.RequiredUpgrade,
+                manifest.Mandatory == false ? LaunchPlan.OptionalUpgrade : LaunchPlan.ForcedUpgrade,
                 LauncherUpdateReason.GameVersionUpgrade,
                 LauncherDownloadKind.FullClient,
                 size);

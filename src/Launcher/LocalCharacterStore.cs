@@ -49,6 +49,37 @@ internal static partial class LocalCharacterStore
         return !File.Exists(path);
     }
 
+    /// <summary>
+    /// The solo characters saved under root/players/*.json, newest first. A file that is not a JSON
+    /// object, or has no name, is skipped; a link is never read.
+    /// </summary>
+    public static IReadOnlyList<LocalCharacter> List(string? root)
+    {
+        if (string.IsNullOrWhiteSpace(root)) return [];
+        var players = Path.Combine(root, "players");
+        if (!Directory.Exists(players)) return [];
+        var result = new List<LocalCharacter>();
+        foreach (var path in Directory.EnumerateFiles(players, "*.json"))
+        {
+            try
+            {
+                if (IsLink(path)) continue;
+                using var document = JsonDocument.Parse(File.ReadAllText(path));
+                var state = document.RootElement;
+                if (state.ValueKind != JsonValueKind.Object || ReadString(state, "name").Length == 0) continue;
+                var file = Path.GetFileNameWithoutExtension(path);
+                var playerId = ReadString(state, "playerId");
+                var level = state.TryGetProperty("level", out var l) && l.TryGetInt32(out var parsed) ? parsed : 1;
+                var saved = DateTime.TryParse(ReadString(state, "lastSavedUtc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var when)
+                    ? when : File.GetLastWriteTimeUtc(path);
+                result.Add(new LocalCharacter("local:" + file, playerId.Length == 0 ? file : playerId,
+                    ReadString(state, "name"), ReadString(state, "classId"), level, saved, path));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        }
+        return result.OrderByDescending(c => c.LastSavedUtc).ToArray();
+    }
+
     private static bool IsLink(string path) =>
         (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
 

@@ -60,7 +60,7 @@ internal sealed class LocalContentProfiles
         // than trusted, and never overwritten.
         if (Directory.Exists(destination))
             return ValidateCandidate(id)
-                ? new("ok", "This revision is already imported.", ContentHash: id)
+                ? new("ok", "This revision is already imported.", CandidateId: id)
                 : new("candidate_invalid", "Previously imported content no longer validates; it was not activated.");
         // Extraction happens in a uniquely named sibling folder, and the whole folder is renamed
         // into place only after validation and durable writes. The finally block removes the stage
@@ -77,7 +77,7 @@ internal sealed class LocalContentProfiles
             WriteDurable(Path.Combine(staging, "bundle.zip"), bytes);
             WriteDurable(Path.Combine(staging, "identity.json"), JsonSerializer.SerializeToUtf8Bytes(studio.Manifest, Json));
             Directory.Move(staging, destination);
-            return new("ok", "Package imported and validated. Create a world or review an upgrade to use it.", ContentHash: id);
+            return new("ok", "Package imported and validated. Create a world or review an upgrade to use it.", CandidateId: id);
         }
         finally { if (Directory.Exists(staging)) DeleteOwned(staging); }
     }
@@ -336,4 +336,13 @@ internal sealed class LocalContentProfiles
     /// different fingerprints. The result is 64 hex characters.
     /// </summary>
     private static string Fingerprint(params string[] values) => Convert.ToHexStringLower(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(values)));
+    /// <summary>
+    /// Candidate ids and content hashes are SHA-256 hex digests; anything else is refused before it
+    /// can name a folder.
+    /// </summary>
+    private static void ValidateId(string? id)
+    {
+        if (id is not { Length: 64 } || !id.All(Uri.IsHexDigit))
+            throw new InvalidDataException("Invalid content identity.");
+    }
 }

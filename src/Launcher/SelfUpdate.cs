@@ -90,7 +90,7 @@ internal static class SelfUpdate
             staging,
             maxTotalBytes: 8L * 1024 * 1024 * 1024,
             maxEntryBytes: 4L * 1024 * 1024 * 1024,
-            maxEntries: 200_000,
+            maxEntryCount: 200_000,
             maxCompressionRatio: 1000);
 
         // The script lives beside staging, outside the install directory, so the copy never
@@ -162,8 +162,6 @@ internal static class SelfUpdate
         }
     }
 }
-
-internal enum SelfUpdateKind { None, Required, Available }
 
 internal static class SelfUpdateDecision
 {

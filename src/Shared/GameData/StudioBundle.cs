@@ -277,4 +277,7 @@ public static partial class StudioBundle
         IsHash(first) && string.Equals(first, second, StringComparison.OrdinalIgnoreCase);
 
     static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+
+    /// <summary>A SHA-256 hex digest: 64 hex digits of either case.</summary>
+    static bool IsHash(string? value) => value is { Length: 64 } && value.All(Uri.IsHexDigit);
 }

@@ -1,0 +1,40 @@
+namespace BrileTec.Launcher;
+
+/// <summary>The launcher's start: data paths, resume arguments, settings, language, view, then the flow.</summary>
+internal static class Program
+{
+    public static string LauncherVersion =>
+        typeof(Program).Assembly.GetName().Version is { } v ? v.ToString(3) : "0.0.0";
+
+    public static async Task<int> Main(string[] args)
+    {
+        try
+        {
+            LauncherDataPaths.Configure(args);
+        }
+        catch (ArgumentException ex)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 2;
+        }
+        var resume = ContentRefreshResume.Parse(args);
+        var settings = LauncherSettings.Load();
+        LauncherLocalization.Initialize(settings.Language);
+        var config = LauncherConfig.Load();
+        if (OperatingSystem.IsWindows()) ConsoleWindow.Ensure();
+        ILauncherView view = new ConsoleView();
+        view.Initialize();
+        view.Banner(LauncherVersion, config.Repo);
+        try
+        {
+            var layout = InstallLocationPrompt.Resolve();
+            return await new LauncherFlow(view, config, resume, gui: false).RunAsync(layout);
+        }
+        catch (Exception ex)
+        {
+            view.Fatal(ex);
+            view.Pause(LauncherLocalization.Get("launcher.pressEnter"));
+            return 1;
+        }
+    }
+}
