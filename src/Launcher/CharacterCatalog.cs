@@ -2,7 +2,7 @@ using System.Net.Http.Headers; using System.Text.Json;
 namespace BrileTec.Launcher;
 internal static class CharacterCatalog
 {
-    private const string Api="https://accounts.example/api/aldeto/characters";
+    private static string Api=>AccountsService.BaseUrl+"/api/aldeto/characters";
     private static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);
     public static async Task<CharacterFetch> FetchOnlineAsync(string bearer,HttpClient? client=null,CancellationToken ct=default)
     {

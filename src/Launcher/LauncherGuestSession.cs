@@ -120,7 +120,7 @@ internal static class LauncherGuestSession
         {
             var http = client ?? ownedHttp!;
             using var response = await http.PostAsJsonAsync(
-                "https://accounts.example/api/aldeto/guest/token",
+                AccountsService.BaseUrl + "/api/aldeto/guest/token",
                 new { token = profile.Token, name = profile.Name, product = "WellaTec" }, ct).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return Failed();
             var parsed = await response.Content.ReadFromJsonAsync<MintResponse>(Json, ct).ConfigureAwait(false);
