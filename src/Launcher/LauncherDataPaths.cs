@@ -11,10 +11,10 @@ internal static class LauncherDataPaths
     public static bool IsIsolated => ProfileRoot is not null;
 
     public static string LocalRoot => ProfileRoot
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrileTec");
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BrileTec");
 
     public static string SettingsRoot => ProfileRoot
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrileTec");
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BrileTec");
 
     /// <summary>
     /// Installs go into an "install" folder under an isolated profile, but without one they share
