@@ -265,7 +265,7 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
                 view.Info(L.Get("launcher.reinstallHint"));
                 return 1;
             }
-            if (await LauncherIdentityFlow.PrepareAsync(view, layout, version, versionDir, target) is not { } identity) return 1;
+            if (await LauncherIdentityFlow.PrepareAsync(view, layout, version, versionDir, target, askForCode: !gui) is not { } identity) return 1;
             var start = new ProcessStartInfo(executable) { WorkingDirectory = versionDir, UseShellExecute = false };
             start.Environment[ServersCatalog.ClientHandoffVariable] = ServersCatalog.SerializeClientHandoff(target);
             if (target.Id == ServersCatalog.LocalTargetId) ServersCatalog.ConfigureLocalLaunch(start, target, layout.StateDir);

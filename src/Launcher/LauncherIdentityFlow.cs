@@ -1,3 +1,5 @@
+using BrileTec.Shared.Distribution;
+
 namespace BrileTec.Launcher;
 
 /// <summary>Who plays before a launch (JOBS.md step 9): local, a signed-in account, or a guest.</summary>
@@ -28,10 +30,14 @@ internal static class LauncherIdentityFlow
     /// could be had, the message already shown.
     /// </summary>
     public static async Task<LauncherIdentity?> PrepareAsync(ILauncherView view, InstallLayout layout, string version, string versionDir,
-                                                             ServerTarget target, CancellationToken ct = default)
+                                                             ServerTarget target, bool askForCode = true, CancellationToken ct = default)
     {
         var (decision, identity) = Decide(target, layout, versionDir);
-        if (decision == IdentityLaunchDecision.Launch) return identity;
+        if (decision == IdentityLaunchDecision.Launch)
+        {
+            HandOff(layout, versionDir, identity.Kind);
+            return identity;
+        }
         if (decision == IdentityLaunchDecision.GuestMintRequired)
         {
             view.Step(LauncherLocalization.Get("launcher.guest.minting"));
@@ -42,6 +48,12 @@ internal static class LauncherIdentityFlow
                 return null;
             }
             return new LauncherIdentity("guest", minted.DisplayName!);
+        }
+        // The GUI has no text prompt; its own sign-in view takes the code.
+        if (!askForCode)
+        {
+            view.Warn(LauncherLocalization.Get("signIn.requiredForServer"));
+            return null;
         }
         view.Info(LauncherLocalization.Get("signIn.requiredForServer"));
         for (var attempt = 0; attempt < SignInAttempts; attempt++)
@@ -57,5 +69,24 @@ internal static class LauncherIdentityFlow
             if (ct.IsCancellationRequested) break;
         }
         return null;
+    }
+
+    /// <summary>
+    /// The game reads its session from the version folder; a session kept from before an update
+    /// lives only in the state folder, so the chosen identity's files are copied across.
+    /// </summary>
+    private static void HandOff(InstallLayout layout, string versionDir, string kind)
+    {
+        string[] names = kind switch
+        {
+            "account" => [ClientStateFiles.TalnodorSession],
+            "guest" => [ClientStateFiles.GuestProfile, ClientStateFiles.GuestSession],
+            _ => [],
+        };
+        foreach (var name in names)
+        {
+            var source = Path.Combine(layout.StateDir, name);
+            if (File.Exists(source)) File.Copy(source, Path.Combine(versionDir, name), overwrite: true);
+        }
     }
 }

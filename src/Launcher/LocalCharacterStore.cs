@@ -69,7 +69,7 @@ internal static partial class LocalCharacterStore
                 if (state.ValueKind != JsonValueKind.Object || ReadString(state, "name").Length == 0) continue;
                 var file = Path.GetFileNameWithoutExtension(path);
                 var playerId = ReadString(state, "playerId");
-                var level = state.TryGetProperty("level", out var l) && l.TryGetInt32(out var parsed) ? parsed : 1;
+                var level = state.TryGetProperty("level", out var l) && l.ValueKind == JsonValueKind.Number && l.TryGetInt32(out var parsed) ? parsed : 1;
                 var saved = DateTime.TryParse(ReadString(state, "lastSavedUtc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var when)
                     ? when : File.GetLastWriteTimeUtc(path);
                 result.Add(new LocalCharacter("local:" + file, playerId.Length == 0 ? file : playerId,
