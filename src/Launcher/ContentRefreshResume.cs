@@ -45,6 +45,12 @@ internal sealed record ContentRefreshResume(bool IsResume, int Attempt, string? 
         startInfo.ArgumentList.Add(ResumeArgument);
         startInfo.ArgumentList.Add(AttemptArgument);
         startInfo.ArgumentList.Add("1");
+        // An isolated profile stays isolated in the new process.
+        if (LauncherDataPaths.ProfileRoot is { } profileRoot)
+        {
+            startInfo.ArgumentList.Add("--profile-root");
+            startInfo.ArgumentList.Add(profileRoot);
+        }
 
         // A newly queued selector override must win over the pre-update process's own override.
         var serverTarget = string.IsNullOrWhiteSpace(serverTargetOverride) ? ServerTargetId : serverTargetOverride;

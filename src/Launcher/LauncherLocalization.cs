@@ -555,6 +555,10 @@ internal static class LauncherLocalization
         ["launcher.world.exited"] = "The world closed with code {code}. Its content and saves are safe.",
         ["launcher.studio.importTitle"] = "Import Studio package",
         ["launcher.studio.importFilter"] = "Studio bundle",
+        ["launcher.studio.unavailable"] = "This channel offers no Studio release yet.",
+        ["launcher.studio.downloading"] = "Downloading Studio",
+        ["launcher.studio.opened"] = "Studio {build} is starting.",
+        ["launcher.studio.failed"] = "Studio could not be installed or started: {message}",
     };
 
     /// <summary>
@@ -834,7 +838,11 @@ internal static class LauncherLocalization
         ["launcher.world.needsClient"] = "Yerel bir dünyada oynamadan önce oyunu kurun.",
         ["launcher.world.exited"] = "Dünya {code} koduyla kapandı. İçeriği ve kayıtları güvende.",
         ["launcher.studio.importTitle"] = "Studio paketini içe aktar",
-        ["launcher.studio.importFilter"] = "Studio paketi"
+        ["launcher.studio.importFilter"] = "Studio paketi",
+        ["launcher.studio.unavailable"] = "Bu kanal henüz bir Studio sürümü sunmuyor.",
+        ["launcher.studio.downloading"] = "Studio indiriliyor",
+        ["launcher.studio.opened"] = "Studio {build} başlatılıyor.",
+        ["launcher.studio.failed"] = "Studio kurulamadı veya başlatılamadı: {message}"
     };
 
     /// <summary>
@@ -1111,6 +1119,10 @@ internal static class LauncherLocalization
         ["launcher.world.needsClient"] = "Installez le jeu avant de jouer dans un monde local.",
         ["launcher.world.exited"] = "Le monde s'est fermé avec le code {code}. Son contenu et ses sauvegardes sont intacts.",
         ["launcher.studio.importTitle"] = "Importer un paquet Studio",
-        ["launcher.studio.importFilter"] = "Paquet Studio"
+        ["launcher.studio.importFilter"] = "Paquet Studio",
+        ["launcher.studio.unavailable"] = "Ce canal ne propose pas encore de version de Studio.",
+        ["launcher.studio.downloading"] = "Téléchargement de Studio",
+        ["launcher.studio.opened"] = "Studio {build} démarre.",
+        ["launcher.studio.failed"] = "Studio n'a pas pu être installé ou démarré : {message}"
     };
 }

@@ -21,6 +21,14 @@ internal static class Program
         var settings = LauncherSettings.Load();
         LauncherLocalization.Initialize(settings.Language);
         var config = LauncherConfig.Load();
+#if WINDOWS
+        // The GUI takes its install root without prompting; a window that cannot start falls back to the console.
+        var gui = args.Contains("--gui") || (!args.Contains("--no-gui") && settings.PreferGui);
+        if (gui && OperatingSystem.IsWindows() && WebViewUi.IsSupported &&
+            await GuiShell.RunAsync(config, resume, LauncherDataPaths.IsIsolated
+                ? new InstallLayout(LauncherDataPaths.InstallRoot) : InstallLocationPrompt.ResolveDefault()) is { } guiCode)
+            return guiCode;
+#endif
         if (OperatingSystem.IsWindows()) ConsoleWindow.Ensure();
         ILauncherView view = new ConsoleView();
         view.Initialize();

@@ -20,6 +20,26 @@ public static class StudioInstallationSelection
 }
 public static class StudioInstallation
 {
+    /// <summary>
+    /// Checks an extracted editor against its editor-build.json: every listed file must match its
+    /// size and lowercase SHA-256, and the walk refuses any unlisted file, link or oversized tree.
+    /// </summary>
+    public static EditorBuildManifest Verify(string directory)
+    {
+        var manifest = JsonSerializer.Deserialize<EditorBuildManifest>(File.ReadAllBytes(EditorBuildManifest.ContainedFile(directory, EditorBuildManifest.FileName)), EditorBuildManifest.Json);
+        if (manifest is not { SchemaVersion: 1, Identity: not null, Files: not null }) throw new InvalidDataException("Unsupported editor build manifest.");
+        var counts = new Counts { seen = new HashSet<string>(StringComparer.Ordinal) { EditorBuildManifest.FileName } };
+        foreach (var file in manifest.Files)
+        {
+            var path = file is null ? null : EditorBuildManifest.ContainedFile(directory, file.Path);
+            // A listed file is refused when missing, listed twice, or different in size or digest.
+            if (path is null || !EditorBuildManifest.Hash(file!.Sha256) || !counts.seen.Add(file.Path) || !File.Exists(path) || new FileInfo(path).Length != file.ByteSize || EditorBuildManifest.FileDigest(path) != file.Sha256)
+                throw new InvalidDataException($"Editor file {file?.Path} differs from its build manifest.");
+        }
+        var root = new Root { root = Path.GetFullPath(directory) };
+        Validate(root.root, ref root, ref counts);
+        return manifest;
+    }
     private static void Validate(string directory, ref Root root, ref Counts counts)
     {
         foreach (var path in Directory.EnumerateFileSystemEntries(directory))
@@ -57,12 +77,12 @@ public sealed record EditorBuildManifest(int SchemaVersion, EditorBuildIdentity 
     /// Code are not hashed.
     /// </summary>
     public static string IdentityDigest(EditorBuildIdentity identity) => Digest(Encoding.UTF8.GetBytes(string.Join("\n", [identity.SourceRevision, identity.UiDigest, identity.CoreHash, identity.HostHash, identity.SchemaHash, identity.OperationsHash])));
-    private static string FileDigest(string path) { using var stream = File.OpenRead(path); return Convert.ToHexStringLower(SHA256.HashData(stream)); }
+    internal static string FileDigest(string path) { using var stream = File.OpenRead(path); return Convert.ToHexStringLower(SHA256.HashData(stream)); }
     public static string Digest(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
     /// <summary>
     /// Accepts only lowercase hex, matching the output of Convert.ToHexStringLower.
     /// </summary>
-    private static bool Hash(string value) => value is { Length: 64 } && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
+    internal static bool Hash(string value) => value is { Length: 64 } && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     public static string ContainedFile(string root, string relative)
     {
