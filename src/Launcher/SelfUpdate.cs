@@ -103,6 +103,9 @@ internal static class SelfUpdate
             currentExe,
             FailureMarkerPath(layout)));
 
+        // Only Windows has cmd.exe; elsewhere the update stays staged and the launcher keeps running.
+        if (!OperatingSystem.IsWindows())
+            throw new PlatformNotSupportedException("The swap script needs cmd.exe, which only Windows has; the update stays staged in " + staging + ".");
         // Started detached through the shell; the caller must exit after true, since the script
         // waits up to 60 seconds for this PID and otherwise gives up.
         Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")

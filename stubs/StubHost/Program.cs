@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 string[] known = ["port", "client", "version", "content-hash", "artifact-id", "mandatory", "min-launcher", "min-client",
     "launcher-version", "launcher-dir", "guest-online", "studio-dir", "game-ports", "test-version", "test-artifact-id",
-    "code-ttl", "accounts-down"];
+    "code-ttl", "accounts-down", "sha256"];
 var opt = new Dictionary<string, string>();
 for (var i = 0; i < args.Length; i++)
 {
@@ -102,7 +102,8 @@ foreach (var (prefix, ch) in channels)
         ["version"] = ch.Version, ["releaseId"] = "rel-" + ch.Version, ["artifactId"] = ch.ArtifactId, ["channel"] = ch.Name,
         ["contentHash"] = contentHash, ["hashContractVersion"] = 1, ["mandatory"] = mandatory,
         ["minLauncherVersion"] = Opt("min-launcher", ""), ["assetUrl"] = b + "/client", ["repairManifestUrl"] = b + "/repair-manifest.json",
-        ["sha256"] = clientSha, ["sizeBytes"] = clientZip.Length, ["minClientBuild"] = Opt("min-client", ""), ["releasedAt"] = releasedAt,
+        // --sha256 claims another hash than the zip's, to try a download that fails its integrity check.
+        ["sha256"] = Opt("sha256", clientSha), ["sizeBytes"] = clientZip.Length, ["minClientBuild"] = Opt("min-client", ""), ["releasedAt"] = releasedAt,
     };
     if (studioZip != null && studioIdentity != null)
         latest["studio"] = new Dictionary<string, object>(studioIdentity)
