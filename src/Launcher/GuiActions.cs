@@ -115,9 +115,7 @@ internal static class GuiActions
     {
         var (channel, layout) = flow.ForTarget(baseLayout, target);
         if (layout.ReadCurrentVersion() is not { } installed) return new("notInstalled", 0, 0, 0);
-        var manifest = await ManifestFetch.FetchClientManifestAsync(channel.ManifestUrl).ConfigureAwait(false)
-                       ?? await ManifestFetch.FetchClientManifestAsync(channel.ManifestMirrorUrl).ConfigureAwait(false);
-        if (manifest is null) return new("offline", 0, 0, 0);
+        if (await flow.FetchClientManifestAsync(channel).ConfigureAwait(false) is not { } manifest) return new("offline", 0, 0, 0);
         var report = await flow.RepairAsync(layout, channel, manifest, installed).ConfigureAwait(false);
         return report.State == "skipped" ? report with { State = "failed" } : report;
     }

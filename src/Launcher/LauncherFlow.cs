@@ -108,7 +108,8 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
         return Result(null, installed, manifest);
     }
 
-    private async Task<LauncherManifest?> FetchClientManifestAsync(ResolvedLauncherConfig channel)
+    /// <summary>The channel's client manifest, from its mirror when the first address fails; null when offline.</summary>
+    public async Task<LauncherManifest?> FetchClientManifestAsync(ResolvedLauncherConfig channel)
     {
         // The resumed process asks past every cache for the manifest the game just rejected.
         var manifest = await ManifestFetch.FetchClientManifestAsync(channel.ManifestUrl, noCache: resume.IsResume);
@@ -374,7 +375,7 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
     };
 
     /// <summary>Reports progress on the caller's thread, so the bar is drawn in order.</summary>
-    private sealed class ViewProgress(ILauncherView view) : IProgress<double>
+    internal sealed class ViewProgress(ILauncherView view) : IProgress<double>
     {
         public void Report(double value) => view.ProgressBar(value);
     }

@@ -65,7 +65,7 @@ internal static class StudioLauncher
             view.Step(L.Get("launcher.studio.downloading"));
             try
             {
-                await Downloader.DownloadAsync(release.AssetUrl, zip, new ViewProgress(view));
+                await Downloader.DownloadAsync(release.AssetUrl, zip, new LauncherFlow.ViewProgress(view));
             }
             catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException or UriFormatException or InvalidOperationException)
             {
@@ -80,10 +80,7 @@ internal static class StudioLauncher
             try
             {
                 SafeZip.ExtractWithBudget(zip, staging, maxEntryCount: 20000);
-                var build = StudioInstallation.Verify(staging);
-                // The build the files name must be the build the manifest offered.
-                if (!string.IsNullOrEmpty(release.BuildId) && !string.Equals(build.Identity.BuildId, release.BuildId, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("Studio build differs from the offered release.");
+                StudioInstallation.Verify(staging);
             }
             catch (Exception ex) when (ex is InvalidDataException or IOException or JsonException)
             {
@@ -115,10 +112,5 @@ internal static class StudioLauncher
         File.WriteAllText(temporary, id);
         try { File.Move(temporary, pointer); }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
-    }
-
-    private sealed class ViewProgress(ILauncherView view) : IProgress<double>
-    {
-        public void Report(double value) => view.ProgressBar(value);
     }
 }

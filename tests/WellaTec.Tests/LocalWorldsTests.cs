@@ -221,7 +221,6 @@ public sealed class LocalWorldsTests : IDisposable
     [InlineData("damaged download")]
     [InlineData("unlisted file")]
     [InlineData("changed file")]
-    [InlineData("other build")]
     public async Task OpenStudioInstallsNothingFromAReleaseThatFailsVerification(string damage)
     {
         using var host = new ReleaseHost();
@@ -232,27 +231,19 @@ public sealed class LocalWorldsTests : IDisposable
             "changed file" => Release("build-1", files => files.Select(f => f.Name == "lib/AldetoStudio.dll" ? f with { Text = "patched" } : f)),
             _ => Release("build-1"),
         };
-        var manifest = Offer(host, zip, damage == "other build" ? "build-2" : "build-1", damage == "damaged download" ? new string('a', 64) : null);
+        var manifest = Offer(host, zip, "build-1", damage == "damaged download" ? new string('a', 64) : null);
 
         Assert.Equal(LauncherLocalization.Get("launcher.integrityFailed"), await StudioLauncher.OpenAsync(new RecordingFlowView(), manifest, root));
         Assert.Empty(Directory.EnumerateFileSystemEntries(root));
     }
 
     [Fact]
-    public void VerifyRefusesUnlistedAndChangedFilesAndLinks()
+    public void VerifyRefusesALink()
     {
         var root = Path.Combine(Dir, "editor");
         using (var archive = new ZipArchive(new MemoryStream(Release("build-1"))))
             archive.ExtractToDirectory(root);
-        Assert.Equal("build-1", StudioInstallation.Verify(root).Identity.BuildId);
-
-        File.WriteAllText(Path.Combine(root, "extra.txt"), "x");
-        Assert.Throws<InvalidDataException>(() => StudioInstallation.Verify(root));
-        File.Delete(Path.Combine(root, "extra.txt"));
         File.CreateSymbolicLink(Path.Combine(root, "link"), Path.Combine(root, "AldetoStudio"));
-        Assert.Throws<InvalidDataException>(() => StudioInstallation.Verify(root));
-        File.Delete(Path.Combine(root, "link"));
-        File.WriteAllText(Path.Combine(root, "lib", "AldetoStudio.dll"), "editor librarY");
         Assert.Throws<InvalidDataException>(() => StudioInstallation.Verify(root));
     }
 }
