@@ -85,7 +85,6 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
             }
             view.Error(L.Get("launcher.offlineNothing"));
             view.Info(L.Get("launcher.offlineRetry"));
-            Phase?.Invoke(LauncherPhase.Update);
             return Result(1, null);
         }
 

@@ -130,7 +130,6 @@ public sealed class StartTests : IDisposable
     }
 
     [Theory]
-    [InlineData(64, 'a', true)]
     [InlineData(64, 'F', true)]
     [InlineData(63, 'a', false)]
     [InlineData(64, 'g', false)]

@@ -134,11 +134,15 @@ internal sealed record ClientRelease(string Version, string ContentHash = "c1", 
     });
 }
 
-/// <summary>The download host on 127.0.0.1: serves the files it holds by path, 404 otherwise.</summary>
+/// <summary>
+/// A host on 127.0.0.1: serves the files it holds by path, 404 otherwise; or, when <see cref="Handle"/> is set,
+/// answers each request (and its body) with the status and JSON body Handle returns.
+/// </summary>
 internal sealed class ReleaseHost : IDisposable
 {
     private readonly HttpListener _listener = new();
     public ConcurrentDictionary<string, byte[]> Files { get; } = new();
+    public Func<HttpListenerRequest, string, (int Status, string Body)>? Handle { get; set; }
     public string Url { get; }
 
     public ReleaseHost()
@@ -167,7 +171,14 @@ internal sealed class ReleaseHost : IDisposable
             catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
             try
             {
-                if (Files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
+                if (Handle is { } handle)
+                {
+                    var (status, text) = handle(context.Request, await new StreamReader(context.Request.InputStream).ReadToEndAsync());
+                    context.Response.StatusCode = status;
+                    context.Response.ContentType = "application/json";
+                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
+                }
+                else if (Files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
                 {
                     context.Response.ContentLength64 = body.Length;
                     await context.Response.OutputStream.WriteAsync(body);
@@ -182,11 +193,15 @@ internal sealed class ReleaseHost : IDisposable
     public void Dispose() => _listener.Close();
 }
 
-/// <summary>An ILauncherView that keeps every message and answers each confirmation with <see cref="Answer"/>.</summary>
+/// <summary>
+/// An ILauncherView that keeps every message, answers each confirmation with <see cref="Answer"/> and each
+/// question with the next of <see cref="Answers"/> ("" once they run out).
+/// </summary>
 internal sealed class RecordingFlowView : ILauncherView
 {
     private readonly List<string> _lines = [];
     public bool Answer { get; init; }
+    public Queue<string> Answers { get; } = new();
     public string Text { get { lock (_lines) return string.Join("\n", _lines); } }
     private void Add(string line) { lock (_lines) _lines.Add(line); }
     public void Initialize() { }
@@ -201,7 +216,7 @@ internal sealed class RecordingFlowView : ILauncherView
     public void Option(string key, string label, string? hint = null) { }
     public void ProgressBar(double fraction) { }
     public void ProgressBarDone() { }
-    public string Ask(string prompt) => "";
+    public string Ask(string prompt) => Answers.TryDequeue(out var answer) ? answer : "";
     public bool Confirm(string question) => Answer;
     public void Pause(string? msg = null) { }
     public void Fatal(Exception ex) => Add(ex.Message);
