@@ -349,12 +349,7 @@ internal sealed class GuiShell
         PostStudio();
     }
 
-    private async Task<LauncherManifest?> FetchManifestAsync()
-    {
-        var channel = _flow.ForTarget(_baseLayout, _target).Channel;
-        return await ManifestFetch.FetchClientManifestAsync(channel.ManifestUrl)
-               ?? await ManifestFetch.FetchClientManifestAsync(channel.ManifestMirrorUrl);
-    }
+    private Task<LauncherManifest?> FetchManifestAsync() => _flow.FetchClientManifestAsync(_flow.ForTarget(_baseLayout, _target).Channel);
 
     /// <summary>The page's request id makes a repeated click a replay; a missing one makes a new request.</summary>
     private static Guid RequestId(JsonElement intent) => GuiActions.Id(intent, "requestId") ?? Guid.NewGuid();
