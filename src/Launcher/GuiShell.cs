@@ -157,7 +157,9 @@ internal sealed class GuiShell
                 _ui.PostPhase(GuiActions.PhaseFor(_layout, _manifest));
                 break;
             case HostIntent.OpenStudio:
-                _ui.Toast(await StudioLauncher.OpenAsync(_ui, _manifest));
+                // An isolated profile keeps its editor installs inside the profile too.
+                _ui.Toast(await StudioLauncher.OpenAsync(_ui, _manifest,
+                    LauncherDataPaths.IsIsolated ? Path.Combine(LauncherDataPaths.LocalRoot, "Studio", "installations") : null));
                 break;
         }
         return null;

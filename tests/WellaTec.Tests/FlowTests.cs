@@ -125,22 +125,25 @@ public sealed class FlowTests : IDisposable
     }
 
     [Fact]
-    public async Task ANewContentHashRepairsADamagedFileAndRewritesTheIdentity()
+    public async Task ANewContentHashRepairsADamagedFileAndTheManagedContentAndRewritesTheIdentity()
     {
         var layout = _box.Layout;
         _host.Publish(new ClientRelease("1.0.0", ContentHash: "c1"));
         await Flow(new RecordingFlowView(), _host.Url).PrepareAsync(layout, Target);
         var dll = Path.Combine(layout.VersionDir("1.0.0"), "BrileTec.Client.dll");
         File.WriteAllText(dll, "damaged");
+        var obsolete = Path.Combine(layout.VersionDir("1.0.0"), "BrileTec", "GameData", "Phase1", "obsolete.json");
+        File.WriteAllText(obsolete, "[]");
         _host.Publish(new ClientRelease("1.0.0", ContentHash: "c2"));
         var view = new RecordingFlowView();
 
         var prepared = await Flow(view, _host.Url).PrepareAsync(layout, Target);
 
         Assert.Equal((null, "1.0.0"), (prepared.ExitCode, prepared.Version));
-        Assert.Contains(L.Format("launcher.repairNeeded", ("count", 1), ("version", "1.0.0")), view.Text);
+        Assert.Contains(L.Format("launcher.repairNeeded", ("count", 2), ("version", "1.0.0")), view.Text);
         Assert.Contains(L.Get("launcher.repairComplete"), view.Text);
         Assert.Equal(ClientRelease.Dll, File.ReadAllText(dll));
+        Assert.False(File.Exists(obsolete));
         Assert.Equal("c2", ClientInstallIdentity.Read(layout, "1.0.0")!.ContentHash);
     }
 

@@ -113,7 +113,8 @@ internal sealed record ClientRelease(string Version, string ContentHash = "c1", 
     private const string Script = "#!/bin/sh\nprintf '%s' \"$WELLATEC_SERVER_TARGET\" > handoff.txt\n" +
                                   "[ -f exit-code ] && exit \"$(cat exit-code)\"\nexit 0\n";
     private static readonly (string Name, string Text, UnixFileMode Mode)[] Entries =
-        [("BrileTec.Client", Script, Executable), ("BrileTec.Client.dll", Dll, Plain)];
+        [("BrileTec.Client", Script, Executable), ("BrileTec.Client.dll", Dll, Plain),
+         ("BrileTec/GameData/Phase1/content-manifest.json", "{}", Plain)];
 
     public static byte[] Zip { get; } = SandboxProfile.Zip(Entries);
     public static string Sha256 { get; } = Convert.ToHexStringLower(SHA256.HashData(Zip));

@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Talnodor.AldetoEditor.Studio;
 public static class StudioInstallationSelection
 {
-    public static string DefaultRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrileTec", "Studio", "installations");
+    public static string DefaultRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BrileTec", "Studio", "installations");
     public static void Clear(string root, string expectedCurrent)
     {
         var pointerPath = EditorBuildManifest.ContainedFile(root, "current-build.txt");
