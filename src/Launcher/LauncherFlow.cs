@@ -5,8 +5,8 @@ using L = BrileTec.Launcher.LauncherLocalization;
 namespace BrileTec.Launcher;
 
 /// <summary>What preparation left ready to launch: a version of the chosen target's channel, or an exit code.</summary>
-internal sealed record LaunchPreparation(int? ExitCode, InstallLayout Layout, ResolvedLauncherConfig Channel,
-                                         ServerTarget Target, string? Version, LauncherManifest? Manifest);
+internal sealed record LaunchPreparation(int? ExitCode, InstallLayout Layout, ServerTarget Target, string? Version,
+                                         LauncherManifest? Manifest);
 
 /// <summary>The result of one verify-and-repair pass, for the console and the GUI's verify view.</summary>
 internal sealed record RepairReport(string State, int FilesTotal, int BadCount, int RepairedCount, string? Reason = null);
@@ -68,7 +68,7 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
         chosen ??= (await ResolveTargetsAsync(baseLayout)).Target;
         var (channel, layout) = ForTarget(baseLayout, chosen);
         LaunchPreparation Result(int? exit, string? version, LauncherManifest? manifest = null)
-            => new(exit, layout, channel, chosen, version, manifest);
+            => new(exit, layout, chosen, version, manifest);
 
         Phase?.Invoke(LauncherPhase.Update);
         view.Section(L.Get("launcher.checkingUpdates"));
