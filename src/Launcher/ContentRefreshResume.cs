@@ -31,9 +31,13 @@ internal sealed record ContentRefreshResume(bool IsResume, int Attempt, string? 
     /// </summary>
     internal bool CanRelaunch => Attempt < 1;
 
-    public bool TryRelaunch(bool gui, string? serverTargetOverride = null)
+    /// <summary>
+    /// Null when no new process started; else the code this process exits with: 0 where the new one has a console of
+    /// its own (Windows), else the new one's, which shares this terminal and can read it only while this one waits.
+    /// </summary>
+    public int? TryRelaunch(bool gui, string? serverTargetOverride = null)
     {
-        if (!CanRelaunch || string.IsNullOrWhiteSpace(Environment.ProcessPath)) return false;
+        if (!CanRelaunch || string.IsNullOrWhiteSpace(Environment.ProcessPath)) return null;
 
         var startInfo = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath)
         {
@@ -60,9 +64,13 @@ internal sealed record ContentRefreshResume(bool IsResume, int Attempt, string? 
             startInfo.ArgumentList.Add(serverTarget);
         }
 
-        // Reports only whether the process started, not whether the resumed refresh later
-        // succeeds.
-        return System.Diagnostics.Process.Start(startInfo) is not null;
+        // On Windows this reports only whether the process started, not whether the resumed refresh
+        // later succeeds.
+        using var process = System.Diagnostics.Process.Start(startInfo);
+        if (process is null) return null;
+        if (OperatingSystem.IsWindows()) return 0;
+        process.WaitForExit();
+        return process.ExitCode;
     }
 
     private static bool TryReadValue(string[] args, string name, out string? value)

@@ -6,8 +6,12 @@ namespace BrileTec.Launcher;
 /// <summary>The outcome of a setSetting intent: whether it was saved, and the toast to show (null for none).</summary>
 internal sealed record SettingResult(bool Saved, string? Toast);
 
-/// <summary>A server intent's outcome: the (possibly re-ported) targets, the chosen one and its channel plan, or the message key of a refusal.</summary>
-internal sealed record ServerChoice(IReadOnlyList<ServerTarget> Targets, ServerTarget Target, ChannelSwitchPlan Plan, string? ErrorKey = null);
+/// <summary>
+/// A server intent's outcome: the (possibly re-ported) targets, the chosen one and its channel plan, or the message key of a
+/// refusal; on a change of channel, the wanted channel's manifest (null when unreachable).
+/// </summary>
+internal sealed record ServerChoice(IReadOnlyList<ServerTarget> Targets, ServerTarget Target, ChannelSwitchPlan Plan, string? ErrorKey = null,
+                                    LauncherManifest? Manifest = null);
 
 /// <summary>
 /// What the GUI's intents decide, kept cross-platform so tests reach it: the Windows-only shell
@@ -85,7 +89,7 @@ internal static class GuiActions
         var wantedKey = ServersCatalog.ResolveChannelKey(target.DownloadsBaseUrl, config.Repo);
         var manifest = currentKey == wantedKey ? null
             : await ManifestFetch.FetchClientManifestAsync(config.ForChannel(target.DownloadsBaseUrl).ManifestUrl).ConfigureAwait(false);
-        return new(targets, target, PlanSwitch(currentKey, wantedKey, baseLayout.ForChannel(wantedKey), manifest));
+        return new(targets, target, PlanSwitch(currentKey, wantedKey, baseLayout.ForChannel(wantedKey), manifest), Manifest: manifest);
     }
 
     /// <summary>The channel switch plan from the wanted channel's install state and manifest (null when unreachable).</summary>

@@ -146,9 +146,9 @@ internal sealed class GuiShell
                     GuiActions.Id(intent, "checkpointId") ?? Guid.Empty, GuiActions.Id(intent, "revision") ?? Guid.Empty, RequestId(intent)));
                 break;
             case HostIntent.PlayWorld:
-                _ui.Toast(await Worlds().PlayAsync(_ui, GuiActions.Id(intent, "profileId") ?? Guid.Empty,
-                    GuiActions.Id(intent, "revision") ?? Guid.Empty));
-                PostStudio();
+                ShowWorldResult(await Worlds().PlayAsync(_ui, GuiActions.Id(intent, "profileId") ?? Guid.Empty,
+                    GuiActions.Id(intent, "revision") ?? Guid.Empty, _ui.PostPhase));
+                _ui.PostPhase(GuiActions.PhaseFor(_layout, _manifest));
                 break;
             case HostIntent.ReturnOfficial:
                 // No local world stays selected: the page is back on the official servers and phase.
@@ -158,8 +158,9 @@ internal sealed class GuiShell
                 break;
             case HostIntent.OpenStudio:
                 // An isolated profile keeps its editor installs inside the profile too.
-                _ui.Toast(await StudioLauncher.OpenAsync(_ui, _manifest,
-                    LauncherDataPaths.IsIsolated ? Path.Combine(LauncherDataPaths.LocalRoot, "Studio", "installations") : null));
+                var (opened, message) = await StudioLauncher.OpenAsync(_ui, _manifest,
+                    LauncherDataPaths.IsIsolated ? Path.Combine(LauncherDataPaths.LocalRoot, "Studio", "installations") : null);
+                _ui.Toast(message, opened ? "info" : "error");
                 break;
         }
         return null;
@@ -202,8 +203,10 @@ internal sealed class GuiShell
             _gameRan = false;
             var code = await _flow.PlayAsync(prepared);
             if (code is null) continue;
-            if (_gameRan) return code;
+            // A sign-out asked by the game (64) keeps the window open for a new code.
+            if (_gameRan && code != LauncherExitCodes.Relogin) return code;
             _ui.PostPhase(GuiActions.PhaseFor(_layout, _manifest));
+            await PostIdentityAsync();
             return null;
         }
     }
@@ -237,7 +240,7 @@ internal sealed class GuiShell
         PostServers();
         if (choice.Plan.Changed)
         {
-            _manifest = null;
+            _manifest = choice.Manifest;
             _ui.PostPhase(choice.Plan.Phase);
             PostVersion();
             PostGameSettings();
@@ -266,7 +269,7 @@ internal sealed class GuiShell
         var message = !remove ? await LauncherCharacters.CancelDeletionAsync(_layout, row.ServerId)
             : row.Identity == "local" ? LauncherCharacters.DeleteLocal(row.Id!)
             : await LauncherCharacters.RequestDeletionAsync(_layout, row.ServerId);
-        _ui.Toast(message);
+        _ui.Toast(message, message == L.Get("launcher.characters.actionFailed") ? "error" : "info");
         await PostCharactersAsync();
     }
 
@@ -279,6 +282,7 @@ internal sealed class GuiShell
             _ui.PostI18n(L.CurrentLanguage, L.GuiTable());
             PostServers();
             PostVersion();
+            PostStudio();
         }
         if (key == "showDevServers" && result.Saved)
         {
@@ -297,6 +301,11 @@ internal sealed class GuiShell
             _ui.PostAccount("online", account.DisplayName);
             if (signInState) _ui.PostSignIn("ok", account.DisplayName);
         }
+        else if (LauncherIdentityFlow.Decide(_target, _layout, VersionDir()).Decision == IdentityLaunchDecision.SignInRequired)
+        {
+            _ui.PostAccount("none", string.Empty);
+            if (signInState) _ui.PostSignIn("none", L.Get("signIn.requiredForServer"));
+        }
         else
         {
             _ui.PostAccount("guest", LauncherGuestSession.DefaultDisplayName(_layout));
@@ -308,8 +317,7 @@ internal sealed class GuiShell
     private async Task PostCharactersAsync()
     {
         PostCharacters(true);
-        var version = _layout.ReadCurrentVersion();
-        var (rows, offline) = await LauncherCharacters.LoadAsync(_layout, version is null ? null : _layout.VersionDir(version), _target);
+        var (rows, offline) = await LauncherCharacters.LoadAsync(_layout, VersionDir(), _target);
         _characters = rows;
         PostCharacters(false, offline);
     }
@@ -334,6 +342,9 @@ internal sealed class GuiShell
     private void PostVersion()
         => _ui.PostVersion(Program.LauncherVersion, _layout.ReadCurrentVersion() ?? string.Empty, _manifest?.Version ?? string.Empty,
             _manifest?.SizeBytes ?? 0, _baseLayout.Root, _config.Repo);
+
+    /// <summary>The installed version's folder of the chosen target, or null when none is installed.</summary>
+    private string? VersionDir() => _layout.ReadCurrentVersion() is { } version ? _layout.VersionDir(version) : null;
 
     private void PostGameSettings() => _ui.PostGameSettings(ClientGameSettings.ToPayload(ClientGameSettings.Read(_layout)));
 

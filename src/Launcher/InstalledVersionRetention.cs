@@ -70,6 +70,28 @@ internal static partial class InstalledVersionRetention
         File.WriteAllText(Path.Combine(staging, InventoryName), System.Text.Json.JsonSerializer.Serialize(inventory));
     }
 
+    /// <summary>
+    /// Records the new hashes of the files a repair wrote, the install identity among them, so a repaired version is
+    /// pruned as any other (null paths are skipped); a missing or invalid inventory is reported and left as it is.
+    /// </summary>
+    internal static void RecordRepair(InstallLayout layout, string version, IEnumerable<string?> relativePaths, Action<string>? report = null)
+    {
+        try
+        {
+            var inventory = Read(layout, version);
+            var directory = layout.VersionDir(version);
+            foreach (var relative in relativePaths.OfType<string>().Select(p => p.Replace('\\', '/')))
+            {
+                var path = ResolveFile(directory, relative);
+                if (!File.Exists(path)) continue;
+                using var stream = File.OpenRead(path);
+                inventory.Files[relative] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
+            }
+            File.WriteAllText(Path.Combine(directory, InventoryName), System.Text.Json.JsonSerializer.Serialize(inventory));
+        }
+        catch (Exception ex) { try { report?.Invoke("install retention: repair not recorded: " + ex.Message); } catch { } }
+    }
+
     internal static void Prune(InstallLayout layout, string current, Action<string>? report = null)
     {
         void Report(string message)

@@ -234,8 +234,10 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
                     return new("failed", repair.Files.Count, corrupted.Count, corrupted.Count - left);
                 }
             }
-            // The installed files now are the manifest's release, so its identity is recorded.
+            // The installed files now are the manifest's release, so its identity is recorded, and the inventory keeps what the repair wrote.
             ClientInstallIdentity.Write(layout, manifest);
+            InstalledVersionRetention.RecordRepair(layout, installed, [.. corrupted, ClientInstallIdentity.FileName, ManagedContentRepair.LockFile(repair)],
+                LauncherLog.Write);
             view.Success(L.Get("launcher.repairComplete"));
             return new(corrupted.Count > 0 ? "repaired" : "clean", repair.Files.Count, corrupted.Count, corrupted.Count);
         }
@@ -265,7 +267,11 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
                 view.Info(L.Get("launcher.reinstallHint"));
                 return 1;
             }
-            if (await LauncherIdentityFlow.PrepareAsync(view, layout, version, versionDir, target, askForCode: !gui) is not { } identity) return 1;
+            // The GUI asks for a pairing code only through its text login menu (useConsoleMenu); else its sign-in view takes it.
+            var consoleMenu = gui && LauncherSettings.Load().UseConsoleMenu;
+            var askInConsole = consoleMenu && LauncherIdentityFlow.Decide(target, layout, versionDir).Decision == IdentityLaunchDecision.SignInRequired;
+            if (await LauncherIdentityFlow.PrepareAsync(askInConsole ? TextConsole() : view, layout, version, versionDir, target,
+                    askForCode: !gui || askInConsole) is not { } identity) return 1;
             var start = new ProcessStartInfo(executable) { WorkingDirectory = versionDir, UseShellExecute = false };
             start.Environment[ServersCatalog.ClientHandoffVariable] = ServersCatalog.SerializeClientHandoff(target);
             if (target.Id == ServersCatalog.LocalTargetId) ServersCatalog.ConfigureLocalLaunch(start, target, layout.StateDir);
@@ -277,8 +283,10 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
             switch (LaunchExitPolicy.Decide(code.Value, resume.CanRelaunch, guestRetried, identity.Kind))
             {
                 case LaunchExitAction.ReloginAccount:
-                    view.Info(L.Get("launcher.signingOut"));
+                    view.Step(L.Get("launcher.signingOut"));
                     LauncherDeviceCode.SignOut(layout, version);
+                    // Without the text menu the GUI stays open with the game's code, for its sign-in view.
+                    if (gui && !consoleMenu) return code;
                     continue;
                 case LaunchExitAction.ReloginGuestRemint:
                     guestRetried = true;
@@ -295,10 +303,10 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
                     return code;
                 case LaunchExitAction.RelaunchForContentRefresh:
                     view.Info(L.Get("launcher.contentRefreshRelaunch"));
-                    return resume.TryRelaunch(gui, target.Id) ? 0 : code;
+                    return resume.TryRelaunch(gui, target.Id) ?? code;
                 case LaunchExitAction.RelaunchForUpdate:
                     view.Info(L.Get("launcher.updateRequiredRelaunch"));
-                    return resume.TryRelaunch(gui, target.Id) ? 0 : code;
+                    return resume.TryRelaunch(gui, target.Id) ?? code;
                 case LaunchExitAction.ContentRefreshExhausted:
                     view.Error(L.Get("launcher.contentRefreshExhausted"));
                     return code;
@@ -350,6 +358,15 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
             Phase?.Invoke(LauncherPhase.Ready);
             return code;
         }
+    }
+
+    /// <summary>The GUI's text login menu: the console (attached or opened on Windows) and a view on it, as the console flow asks.</summary>
+    private static ConsoleView TextConsole()
+    {
+        if (OperatingSystem.IsWindows()) ConsoleWindow.Ensure();
+        var console = new ConsoleView();
+        console.Initialize();
+        return console;
     }
 
     private static string ReasonText(LauncherUpdateReason reason) => L.Get("launcher.updateReason." + reason switch

@@ -31,10 +31,13 @@ internal sealed class LocalWorlds
     public LocalProfileResult Restore(Guid profileId, Guid checkpointId, Guid expectedRevision, Guid requestId)
         => Guard(() => _profiles.RestoreCheckpoint(profileId, checkpointId, expectedRevision, requestId));
 
-    /// <summary>Starts the game on the world's content folder, persistence folder and character key, and waits for it.</summary>
-    public async Task<string> PlayAsync(ILauncherView view, Guid profileId, Guid expectedRevision)
+    /// <summary>
+    /// Starts the game on the world's content folder, persistence folder and character key, and waits for it; the run's
+    /// phases go to <paramref name="phase"/>. A failure is a refusal that names why.
+    /// </summary>
+    public async Task<LocalProfileResult> PlayAsync(ILauncherView view, Guid profileId, Guid expectedRevision, Action<string>? phase = null)
     {
-        if (ClientExecutable() is not (string version, string executable)) return L.Get("launcher.world.needsClient");
+        if (ClientExecutable() is not (string version, string executable)) return new("failed", L.Get("launcher.world.needsClient"));
         LocalLaunchDescriptor world;
         try
         {
@@ -42,15 +45,15 @@ internal sealed class LocalWorlds
         }
         catch (Exception ex) when (IsStorageFailure(ex))
         {
-            return ex.Message;
+            return new("failed", ex.Message);
         }
         var start = new ProcessStartInfo(executable) { WorkingDirectory = _layout.VersionDir(version), UseShellExecute = false };
         foreach (var argument in new[] { "--content-dir", world.ContentDirectory, "--persistence-dir", world.PersistenceDirectory, "--character-key", world.CharacterKey })
             start.ArgumentList.Add(argument);
-        var flow = new LauncherFlow(view, LauncherConfig.Load(), ContentRefreshResume.Parse([]), gui: false);
+        var flow = new LauncherFlow(view, LauncherConfig.Load(), ContentRefreshResume.Parse([]), gui: false) { Phase = phase };
         return await flow.RunGameAsync(_layout, version, start) is { } code
-            ? L.Format("launcher.world.exited", ("code", code))
-            : L.Format("launcher.startFailed", ("message", executable));
+            ? new("ok", L.Format("launcher.world.exited", ("code", code)))
+            : new("failed", L.Format("launcher.startFailed", ("message", executable)));
     }
 
     /// <summary>The page's rows: worlds with their checkpoints, and the imported candidates.</summary>

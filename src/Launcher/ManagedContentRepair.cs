@@ -14,6 +14,7 @@ internal static class ManagedContentRepair
     /// </summary>
     public const string MinimumLauncherVersion = "1.1.238";
     private const string ContentSuffix = "GameData/Phase1/content-manifest.json";
+    private const string LockSuffix = ".repair-lock";
 
     /// <summary>
     /// The prefix is the directory holding the content manifest, with its trailing slash, for
@@ -28,6 +29,9 @@ internal static class ManagedContentRepair
         if (matches.Length > 1) throw new InvalidDataException("Ambiguous managed content roots.");
         return matches.Length == 0 ? null : matches[0][..^"content-manifest.json".Length];
     }
+
+    /// <summary>The version-relative lock file beside the managed root, or null when the manifest carries no managed content.</summary>
+    public static string? LockFile(RepairManifest manifest) => ResolvePrefix(manifest) is { } prefix ? prefix.TrimEnd('/') + LockSuffix : null;
 
     /// <summary>
     /// Returns version-relative paths under the managed root that the manifest does not list. It
@@ -118,7 +122,7 @@ internal static class ManagedContentRepair
     /// The lock file lives beside the root, and FileShare.None keeps any second repair out of this
     /// subtree.
     /// </summary>
-    private static FileStream Acquire(string root) { Directory.CreateDirectory(Path.GetDirectoryName(root)!); var p = root + ".repair-lock"; if (File.Exists(p)) RefuseLink(p); return new(p, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+    private static FileStream Acquire(string root) { Directory.CreateDirectory(Path.GetDirectoryName(root)!); var p = root + LockSuffix; if (File.Exists(p)) RefuseLink(p); return new(p, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
     private static IEnumerable<string> EnumerateSafe(string root)
     {
         // Links are refused on every directory and file before anything is listed or deleted, so

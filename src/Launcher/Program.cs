@@ -41,7 +41,8 @@ internal static class Program
         catch (Exception ex)
         {
             view.Fatal(ex);
-            view.Pause(LauncherLocalization.Get("launcher.pressEnter"));
+            // Input that cannot be read (a terminal this process does not hold) ends here too.
+            try { view.Pause(LauncherLocalization.Get("launcher.pressEnter")); } catch (IOException) { }
             return 1;
         }
     }

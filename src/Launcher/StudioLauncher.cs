@@ -16,11 +16,12 @@ internal static class StudioLauncher
 {
     private const string SelectionFile = "current-build.txt";
 
-    public static async Task<string> OpenAsync(ILauncherView view, LauncherManifest? manifest, string? installRoot = null)
+    /// <summary>Whether the editor was started, and the message that says so or names the refusal.</summary>
+    public static async Task<(bool Opened, string Message)> OpenAsync(ILauncherView view, LauncherManifest? manifest, string? installRoot = null)
     {
         if (manifest?.Studio is not { } release || string.IsNullOrWhiteSpace(release.AssetUrl) ||
             release.Sha256 is not { Length: 64 } || !release.Sha256.All(Uri.IsHexDigit))
-            return L.Get("launcher.studio.unavailable");
+            return (false, L.Get("launcher.studio.unavailable"));
         var root = Path.GetFullPath(installRoot ?? StudioInstallationSelection.DefaultRoot);
         var id = release.Sha256.ToLowerInvariant();
         try
@@ -34,23 +35,23 @@ internal static class StudioLauncher
                 try { build = StudioInstallation.Verify(target); }
                 catch (Exception ex) when (ex is InvalidDataException or IOException or JsonException) { LauncherLog.Write("studio install damaged: " + ex.Message); }
             }
-            if (build is null && await InstallAsync(view, release, root, target) is { } refused) return refused;
+            if (build is null && await InstallAsync(view, release, root, target) is { } refused) return (false, refused);
             build ??= StudioInstallation.Verify(target);
             Select(root, id);
             var executable = EditorBuildManifest.ContainedFile(target, OperatingSystem.IsWindows() ? "AldetoStudio.exe" : "AldetoStudio");
-            if (!File.Exists(executable)) return L.Format("launcher.studio.failed", ("message", executable));
+            if (!File.Exists(executable)) return (false, L.Format("launcher.studio.failed", ("message", executable)));
             if (!OperatingSystem.IsWindows())
                 File.SetUnixFileMode(executable, File.GetUnixFileMode(executable) | UnixFileMode.UserExecute);
             using var process = Process.Start(new ProcessStartInfo(executable) { WorkingDirectory = target, UseShellExecute = false });
             LauncherLog.Write("studio started: " + target);
             var name = string.IsNullOrEmpty(build.Identity.BuildId) ? id : build.Identity.BuildId;
-            return L.Format("launcher.studio.opened", ("build", name[..Math.Min(12, name.Length)]));
+            return (true, L.Format("launcher.studio.opened", ("build", name[..Math.Min(12, name.Length)])));
         }
         catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException or JsonException
                                    or Win32Exception or InvalidOperationException)
         {
             LauncherLog.Write("studio: " + ex.Message);
-            return L.Format("launcher.studio.failed", ("message", ex.Message));
+            return (false, L.Format("launcher.studio.failed", ("message", ex.Message)));
         }
     }
 

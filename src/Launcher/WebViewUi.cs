@@ -485,7 +485,7 @@ internal sealed class WebViewUi : ILauncherView, IDisposable
         Post(new { type = HostMessage.Characters, rows, selected = selectedId, loading, offline });
     }
 
-    /// <summary>Pushes account state: `{"type":"account","kind":"online"|"guest","name":"…"}`.</summary>
+    /// <summary>Pushes account state: `{"type":"account","kind":"online"|"guest"|"none","name":"…"}`.</summary>
     public void PostAccount(string kind, string name)
     {
         Post(new { type = HostMessage.Account, kind, name });

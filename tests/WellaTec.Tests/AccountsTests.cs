@@ -65,11 +65,14 @@ public sealed class AccountsTests : IDisposable
     [Fact]
     public async Task ExchangeReportsMissingMalformedTimeoutUnreachableAndCanceled()
     {
-        _accounts.Handle = (_, _) => { Thread.Sleep(1500); return (200, "{}"); };
+        // The stand-in answers only once the client has given up, so the timeout always comes first.
+        using var gaveUp = new ManualResetEventSlim();
+        _accounts.Handle = (_, _) => { gaveUp.Wait(TimeSpan.FromSeconds(30)); return (200, "{}"); };
         Assert.Equal(Text("signIn.codeMissing"), (await LauncherDeviceCode.ExchangeAsync(_layout, null, "  ")).Message);
         Assert.Equal(Text("signIn.invalidCode"), (await LauncherDeviceCode.ExchangeAsync(_layout, null, "AB-DEF")).Message);
         using (var impatient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(200) })
             Assert.Equal(Text("signIn.timeout"), (await LauncherDeviceCode.ExchangeAsync(_layout, null, "AB3DEF", impatient)).Message);
+        gaveUp.Set();
         using var canceled = new CancellationTokenSource();
         canceled.Cancel();
         Assert.Equal(Text("signIn.canceled"), (await LauncherDeviceCode.ExchangeAsync(_layout, null, "AB3DEF", ct: canceled.Token)).Message);

@@ -145,6 +145,40 @@ public sealed class FlowTests : IDisposable
         Assert.Equal(ClientRelease.Dll, File.ReadAllText(dll));
         Assert.False(File.Exists(obsolete));
         Assert.Equal("c2", ClientInstallIdentity.Read(layout, "1.0.0")!.ContentHash);
+
+        // Once neither current nor previous, the repaired version is pruned as any other.
+        foreach (var version in new[] { "1.1.0", "1.2.0" })
+        {
+            _host.Publish(new ClientRelease(version));
+            await Flow(view, _host.Url).PrepareAsync(layout, Target);
+        }
+        Assert.False(Directory.Exists(layout.VersionDir("1.0.0")));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task ALauncherUpdateIsStagedOnlyFromAVerifiedZipThenStopsAtTheSwapHereAndTheFlowGoesOn(bool required)
+    {
+        var release = new ClientRelease("1.0.0");
+        _host.Publish(release);
+        var zip = SandboxProfile.Zip(("WellaTec", "new launcher", 0));
+        _host.Files["/launcher"] = zip;
+        // Required: the client manifest asks for a newer launcher. Available: only the launcher manifest offers one,
+        // and its zip fails the hash it names.
+        var sha256 = required ? Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(zip)) : new string('0', 64);
+        _host.Files["/launcher-manifest.json"] = Encoding.UTF8.GetBytes($$"""{"launcherVersion":"9.0.0","sha256":"{{sha256}}"}""");
+        if (required) _host.Files["/latest-version.json"] = Encoding.UTF8.GetBytes(release.LatestJson.TrimEnd('}') + ""","minLauncherVersion":"9.0.0"}""");
+        var view = new RecordingFlowView { Answer = !required };
+
+        var prepared = await Flow(view, _host.Url).PrepareAsync(_box.Layout, Target);
+
+        Assert.Contains(L.Format("launcher.selfUpdating", ("version", "9.0.0")), view.Text);
+        Assert.Contains(L.Get("launcher.selfUpdateFailed"), view.Text);
+        var launcher = Path.Combine(_box.Layout.Root, "launcher");
+        Assert.Equal(required, File.Exists(Path.Combine(launcher, "staging", "WellaTec")));
+        Assert.Equal(required, File.Exists(Path.Combine(launcher, "swap.cmd")));
+        Assert.Equal((null, "1.0.0"), (prepared.ExitCode, prepared.Version));
     }
 
     [Theory]
@@ -168,6 +202,45 @@ public sealed class FlowTests : IDisposable
         if (key is not null) Assert.Contains(L.Get(key), view.Text);
         var run = Assert.Single(File.ReadAllLines(Path.Combine(_box.Dir, "logs", "game-run.jsonl")));
         Assert.Equal(exit, JsonDocument.Parse(run).RootElement.GetProperty("exitCode").GetInt32());
+    }
+
+    [Fact]
+    public async Task InTheGuiASignOutAskedByTheGameKeepsTheWindowOpenForANewCode()
+    {
+        _host.Publish(new ClientRelease("1.0.0"));
+        _box.SignIn();
+        var view = new RecordingFlowView();
+        var flow = new LauncherFlow(view, Config(_host.Url), ContentRefreshResume.Parse([]), gui: true);
+        var prepared = await flow.PrepareAsync(_box.Layout, Target);
+        var exitCode = Path.Combine(_box.Layout.VersionDir("1.0.0"), "exit-code");
+        File.WriteAllText(exitCode, "64");
+
+        Assert.Equal(LauncherExitCodes.Relogin, await flow.PlayAsync(prepared));
+        Assert.Contains(L.Get("launcher.signingOut"), view.Text);
+        Assert.Null(LauncherDeviceCode.ReadSession(_box.Layout));
+        // Signed out, Play stops at the sign-in; after a new code it launches again.
+        Assert.Equal(1, await flow.PlayAsync(prepared));
+        Assert.Contains(L.Get("signIn.requiredForServer"), view.Text);
+        _box.SignIn();
+        File.Delete(exitCode);
+        Assert.Equal(0, await flow.PlayAsync(prepared));
+        Assert.Equal(2, File.ReadAllLines(Path.Combine(_box.Dir, "logs", "game-run.jsonl")).Length);
+    }
+
+    [Fact]
+    public async Task TheGuisTextLoginMenuAsksForThePairingCodeInTheConsole()
+    {
+        _host.Publish(new ClientRelease("1.0.0"));
+        using var accounts = new ReleaseHost { Handle = (_, body) => (200, """{"token":"tok","displayName":"Ann"}""") };
+        Environment.SetEnvironmentVariable(AccountsService.UrlVariable, accounts.Url + "/");
+        LauncherSettings.Save(LauncherSettings.Load() with { UseConsoleMenu = true });
+        _box.UseConsole("AB3DEF\n");
+        var flow = new LauncherFlow(new RecordingFlowView(), Config(_host.Url), ContentRefreshResume.Parse([]), gui: true);
+
+        Assert.Equal(0, await flow.PlayAsync(await flow.PrepareAsync(_box.Layout, Target)));
+
+        Assert.Contains(L.Format("signIn.welcome", ("name", "Ann")), _box.Output);
+        Assert.Equal("Ann", LauncherDeviceCode.ReadSession(_box.Layout)?.DisplayName);
     }
 
     [Fact]

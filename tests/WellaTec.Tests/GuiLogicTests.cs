@@ -114,6 +114,16 @@ public sealed class GuiLogicTests : IDisposable
                      """{"id":"alt","name":"Alt","host":"127.0.0.1","port":7778,"staffOnly":false,"channel":"alt"}]""", rows);
     }
 
+    [Fact]
+    public async Task AChangeOfChannelHandsOnThatChannelsManifest()
+    {
+        using var host = new ReleaseHost();
+        host.Publish(new ClientRelease("2.0.0"));
+        var choice = await GuiActions.ChooseServerAsync(Config, _layout, [Main, Alt with { DownloadsBaseUrl = host.Url }], Main,
+            Json("""{"type":"server","id":"alt"}"""));
+        Assert.Equal(("2.0.0", LauncherPhase.Update), (choice.Manifest?.Version, choice.Plan.Phase));
+    }
+
     [Theory]
     [InlineData("80")]
     [InlineData("\"port\"")]
@@ -149,6 +159,17 @@ public sealed class GuiLogicTests : IDisposable
         Assert.Equal(LauncherPhase.Update, GuiActions.PhaseFor(alt, new LauncherManifest { Version = "1.1.0" }));
         Assert.Equal(LauncherPhase.Ready, GuiActions.PhaseFor(alt, null));
         Assert.Equal(LauncherPhase.Update, GuiActions.PhaseFor(_layout, null));
+    }
+
+    [Fact]
+    public async Task AnAnsweringPortGivesALatencyAndAClosedOneNone()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        Assert.InRange(await ServersCatalog.MeasureLatencyAsync(Main with { Port = port }) ?? -1, 0, 2000);
+        listener.Stop();
+        Assert.Null(await ServersCatalog.MeasureLatencyAsync(Main with { Port = port }));
     }
 
     [Theory]

@@ -89,14 +89,16 @@ public sealed class LocalWorldsTests : IDisposable
         Assert.All(candidates, c => Assert.Equal(_lineage, Json(c).GetProperty("lineageId").GetGuid()));
 
         var view = new RecordingFlowView();
-        var message = await Worlds().PlayAsync(view, world.Id, restored.Revision);
-        Assert.Equal(LauncherLocalization.Format("launcher.world.exited", ("code", 7)), message);
+        var phases = new List<string>();
+        var played = await Worlds().PlayAsync(view, world.Id, restored.Revision, phases.Add);
+        Assert.Equal(new LocalProfileResult("ok", LauncherLocalization.Format("launcher.world.exited", ("code", 7))), played);
+        Assert.Equal(new[] { LauncherPhase.Launching, LauncherPhase.Ready }, phases);
         var args = File.ReadAllLines(Path.Combine(_profile.Layout.VersionDir("1.0.0"), "args.txt"));
         Assert.Equal(new[] { "--content-dir", Path.Combine(Dir, "local-content", "candidates", first, "Phase1"), "--persistence-dir", SaveFolder(restored),
             "--character-key", "studio-" + world.Id.ToString("N") }, args);
         Assert.Contains(LauncherLocalization.Format("launcher.starting", ("version", "1.0.0")), view.Text);
         // A revision that changed since the page was drawn does not start the game.
-        Assert.NotEqual(message, await Worlds().PlayAsync(view, world.Id, upgraded.Revision));
+        Assert.False((await Worlds().PlayAsync(view, world.Id, upgraded.Revision)).Success);
     }
 
     [Fact]
@@ -105,7 +107,7 @@ public sealed class LocalWorldsTests : IDisposable
         var bundle = Bundle("""[{"id":"sword"}]""");
         var needsClient = LauncherLocalization.Get("launcher.world.needsClient");
         Assert.Equal(needsClient, Worlds().Import(bundle).Message);
-        Assert.Equal(needsClient, await Worlds().PlayAsync(new RecordingFlowView(), Guid.NewGuid(), Guid.NewGuid()));
+        Assert.Equal(new LocalProfileResult("failed", needsClient), await Worlds().PlayAsync(new RecordingFlowView(), Guid.NewGuid(), Guid.NewGuid()));
 
         InstallClient();
         var imported = Worlds().Import(bundle);
@@ -202,7 +204,7 @@ public sealed class LocalWorldsTests : IDisposable
         File.WriteAllText(Path.Combine(root, "current-build.txt"), new string('b', 64));
 
         var view = new RecordingFlowView();
-        Assert.Equal(LauncherLocalization.Format("launcher.studio.opened", ("build", "build-1")), await StudioLauncher.OpenAsync(view, manifest, root));
+        Assert.Equal((true, LauncherLocalization.Format("launcher.studio.opened", ("build", "build-1"))), await StudioLauncher.OpenAsync(view, manifest, root));
         Assert.Equal(id, File.ReadAllText(Path.Combine(root, "current-build.txt")));
         Assert.Equal("build-1", StudioInstallation.Verify(Path.Combine(root, id)).Identity.BuildId);
         var mark = Path.Combine(root, "editor-started");
@@ -212,9 +214,9 @@ public sealed class LocalWorldsTests : IDisposable
 
         // A changed file in the install is replaced by a fresh copy on the next open.
         File.AppendAllText(Path.Combine(root, id, "lib", "AldetoStudio.dll"), "!");
-        Assert.Equal(LauncherLocalization.Format("launcher.studio.opened", ("build", "build-1")), await StudioLauncher.OpenAsync(view, manifest, root));
+        Assert.Equal((true, LauncherLocalization.Format("launcher.studio.opened", ("build", "build-1"))), await StudioLauncher.OpenAsync(view, manifest, root));
         Assert.Equal("build-1", StudioInstallation.Verify(Path.Combine(root, id)).Identity.BuildId);
-        Assert.Equal(LauncherLocalization.Get("launcher.studio.unavailable"), await StudioLauncher.OpenAsync(view, null, root));
+        Assert.Equal((false, LauncherLocalization.Get("launcher.studio.unavailable")), await StudioLauncher.OpenAsync(view, null, root));
     }
 
     [Theory]
@@ -233,7 +235,7 @@ public sealed class LocalWorldsTests : IDisposable
         };
         var manifest = Offer(host, zip, "build-1", damage == "damaged download" ? new string('a', 64) : null);
 
-        Assert.Equal(LauncherLocalization.Get("launcher.integrityFailed"), await StudioLauncher.OpenAsync(new RecordingFlowView(), manifest, root));
+        Assert.Equal((false, LauncherLocalization.Get("launcher.integrityFailed")), await StudioLauncher.OpenAsync(new RecordingFlowView(), manifest, root));
         Assert.Empty(Directory.EnumerateFileSystemEntries(root));
     }
 

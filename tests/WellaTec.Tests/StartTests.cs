@@ -60,6 +60,25 @@ public sealed class StartTests : IDisposable
         Assert.Equal(expected, InstallLocationPrompt.Resolve().Root);
     }
 
+    [Fact]
+    public async Task InputThatCannotBeReadEndsWithTheFatalMessageAndCode()
+    {
+        LauncherDataPaths.Configure([]);
+        _box.UseConsole("");
+        Console.SetIn(new UnreadableInput());
+
+        Assert.Equal(1, await Program.Main(["--no-gui"]));
+
+        Assert.Contains(L.Get("launcher.fatal"), _box.Output);
+        Assert.Contains("Input/output error", _box.Output);
+    }
+
+    /// <summary>A terminal this process does not hold: every read fails.</summary>
+    private sealed class UnreadableInput : TextReader
+    {
+        public override string ReadLine() => throw new IOException("Input/output error");
+    }
+
     [Theory]
     [InlineData("clean", "removed managed version 1.0.0")]
     [InlineData("player data", "retained 1.0.0: Player data present: client.settings.json.")]
