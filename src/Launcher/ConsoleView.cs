@@ -14,6 +14,15 @@ internal sealed class ConsoleView : ILauncherView
     /// </summary>
     public void Initialize() => LauncherUi.Initialize();
 
+    /// <summary>A view on the console, attached or opened first on Windows: the console launcher's, and the GUI's text login menu.</summary>
+    public static ConsoleView Open()
+    {
+        if (OperatingSystem.IsWindows()) ConsoleWindow.Ensure();
+        var view = new ConsoleView();
+        view.Initialize();
+        return view;
+    }
+
     public void Banner(string version, string source) => LauncherUi.Banner(version, source);
 
     public void Section(string title) => LauncherUi.Section(title);

@@ -83,9 +83,7 @@ internal static partial class InstalledVersionRetention
             foreach (var relative in relativePaths.OfType<string>().Select(p => p.Replace('\\', '/')))
             {
                 var path = ResolveFile(directory, relative);
-                if (!File.Exists(path)) continue;
-                using var stream = File.OpenRead(path);
-                inventory.Files[relative] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
+                if (File.Exists(path)) inventory.Files[relative] = Downloader.Sha256Hex(path);
             }
             File.WriteAllText(Path.Combine(directory, InventoryName), System.Text.Json.JsonSerializer.Serialize(inventory));
         }

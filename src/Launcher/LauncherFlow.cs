@@ -270,7 +270,7 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
             // The GUI asks for a pairing code only through its text login menu (useConsoleMenu); else its sign-in view takes it.
             var consoleMenu = gui && LauncherSettings.Load().UseConsoleMenu;
             var askInConsole = consoleMenu && LauncherIdentityFlow.Decide(target, layout, versionDir).Decision == IdentityLaunchDecision.SignInRequired;
-            if (await LauncherIdentityFlow.PrepareAsync(askInConsole ? TextConsole() : view, layout, version, versionDir, target,
+            if (await LauncherIdentityFlow.PrepareAsync(askInConsole ? ConsoleView.Open() : view, layout, version, versionDir, target,
                     askForCode: !gui || askInConsole) is not { } identity) return 1;
             var start = new ProcessStartInfo(executable) { WorkingDirectory = versionDir, UseShellExecute = false };
             start.Environment[ServersCatalog.ClientHandoffVariable] = ServersCatalog.SerializeClientHandoff(target);
@@ -358,15 +358,6 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
             Phase?.Invoke(LauncherPhase.Ready);
             return code;
         }
-    }
-
-    /// <summary>The GUI's text login menu: the console (attached or opened on Windows) and a view on it, as the console flow asks.</summary>
-    private static ConsoleView TextConsole()
-    {
-        if (OperatingSystem.IsWindows()) ConsoleWindow.Ensure();
-        var console = new ConsoleView();
-        console.Initialize();
-        return console;
     }
 
     private static string ReasonText(LauncherUpdateReason reason) => L.Get("launcher.updateReason." + reason switch

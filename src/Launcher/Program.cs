@@ -29,9 +29,7 @@ internal static class Program
                 ? new InstallLayout(LauncherDataPaths.InstallRoot) : InstallLocationPrompt.ResolveDefault()) is { } guiCode)
             return guiCode;
 #endif
-        if (OperatingSystem.IsWindows()) ConsoleWindow.Ensure();
-        ILauncherView view = new ConsoleView();
-        view.Initialize();
+        ILauncherView view = ConsoleView.Open();
         view.Banner(LauncherVersion, config.Repo);
         try
         {
