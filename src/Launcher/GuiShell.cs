@@ -247,7 +247,7 @@ internal sealed class GuiShell
             PostStudio();
         }
         if (choice.Plan.ToastKey is { } toast) _ui.Toast(L.Get(toast), "warn");
-        await PostCharactersAsync();
+        await PostIdentityAsync();
     }
 
     private async Task SignInAsync(string? code)
@@ -283,6 +283,7 @@ internal sealed class GuiShell
             PostServers();
             PostVersion();
             PostStudio();
+            await PostIdentityAsync();
         }
         if (key == "showDevServers" && result.Saved)
         {
@@ -301,7 +302,9 @@ internal sealed class GuiShell
             _ui.PostAccount("online", account.DisplayName);
             if (signInState) _ui.PostSignIn("ok", account.DisplayName);
         }
-        else if (LauncherIdentityFlow.Decide(_target, _layout, VersionDir()).Decision == IdentityLaunchDecision.SignInRequired)
+        // Guest play is read from the installed client: with none installed yet nothing says a sign-in is needed.
+        else if (VersionDir() is { } versionDir
+            && LauncherIdentityFlow.Decide(_target, _layout, versionDir).Decision == IdentityLaunchDecision.SignInRequired)
         {
             _ui.PostAccount("none", string.Empty);
             if (signInState) _ui.PostSignIn("none", L.Get("signIn.requiredForServer"));
