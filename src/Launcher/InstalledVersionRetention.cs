@@ -213,9 +213,7 @@ internal static partial class InstalledVersionRetention
             }
             if (relative.Equals(InventoryName, StringComparison.OrdinalIgnoreCase)) continue;
             if (IsPlayerData(relative)) throw new IOException("Player data present: " + relative + ".");
-            using var stream = File.OpenRead(path);
-            if (!state.Files.TryGetValue(relative, out var hash) ||
-                !hash.Equals(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)), StringComparison.OrdinalIgnoreCase))
+            if (!state.Files.TryGetValue(relative, out var hash) || !hash.Equals(Downloader.Sha256Hex(path), StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Unrecorded or changed file " + relative + ".");
         }
         foreach (var file in files) if (File.Exists(file)) File.Delete(file);

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BrileTec.Shared.Distribution;
+using BrileTec.Shared.IO;
 
 namespace BrileTec.Launcher;
 
@@ -137,10 +138,7 @@ internal static class LauncherDeviceCode
     private static void Write(string directory, SavedSession session)
     {
         Directory.CreateDirectory(directory);
-        var path = Path.Combine(directory, ClientStateFiles.TalnodorSession);
-        var temp = path + ".tmp-" + Guid.NewGuid().ToString("N");
-        try { File.WriteAllText(temp, JsonSerializer.Serialize(session, Json)); File.Move(temp, path, true); }
-        finally { if (File.Exists(temp)) File.Delete(temp); }
+        SettingsFileTransaction.WriteAtomic(Path.Combine(directory, ClientStateFiles.TalnodorSession), JsonSerializer.Serialize(session, Json));
     }
 
     private static ExchangeOutcome Failed(string key) => ExchangeOutcome.Failed(LauncherLocalization.Get(key));

@@ -260,7 +260,7 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
         while (true)
         {
             var versionDir = layout.VersionDir(version);
-            var executable = Path.Combine(versionDir, OperatingSystem.IsWindows() ? "BrileTec.Client.exe" : "BrileTec.Client");
+            var executable = ClientExecutable(versionDir);
             if (!File.Exists(executable))
             {
                 view.Error(L.Format("launcher.clientNotFound", ("path", executable)));
@@ -320,6 +320,10 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
             }
         }
     }
+
+    /// <summary>The game client's executable in a version folder.</summary>
+    public static string ClientExecutable(string versionDir)
+        => Path.Combine(versionDir, OperatingSystem.IsWindows() ? "BrileTec.Client.exe" : "BrileTec.Client");
 
     /// <summary>Starts the game under a launch hold, waits for it, and logs the run; null when it could not start.</summary>
     public async Task<int?> RunGameAsync(InstallLayout layout, string version, ProcessStartInfo start)

@@ -84,7 +84,7 @@ internal sealed class LocalWorlds
     private (string Version, string Executable)? ClientExecutable()
     {
         if (_layout.ReadCurrentVersion() is not { } version) return null;
-        var executable = Path.Combine(_layout.VersionDir(version), OperatingSystem.IsWindows() ? "BrileTec.Client.exe" : "BrileTec.Client");
+        var executable = LauncherFlow.ClientExecutable(_layout.VersionDir(version));
         return File.Exists(executable) ? (version, executable) : null;
     }
 
