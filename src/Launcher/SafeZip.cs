@@ -1,7 +1,8 @@
 /*
  * Bounded, traversal-safe archive extraction for launcher install and repair paths.
  * ZIP uncompressed sizes are untrusted metadata, so entry-count, size and ratio
- * budgets are checked before each entry is extracted.
+ * budgets are checked before each entry is extracted, and the size caps again on the
+ * bytes it actually writes.
  */
 using System.IO.Compression;
 
@@ -39,7 +40,7 @@ internal static class SafeZip
         if (archive.Entries.Count > maxEntryCount)
             throw new InvalidDataException($"Archive '{zipPath}' has {archive.Entries.Count} entries, exceeding the {maxEntryCount} cap.");
 
-        long totalActualBytes = 0;
+        long totalActualBytes = 0, totalDeclaredBytes = 0;
 
         foreach (var entry in archive.Entries)
         {
@@ -68,15 +69,34 @@ internal static class SafeZip
             if (compressed > 0 && (long)((decimal)declared / compressed) > maxCompressionRatio)
                 throw new InvalidDataException($"Archive entry '{entry.FullName}' has a suspicious compression ratio ({declared}:{compressed}).");
 
-            // The total counts declared sizes only; bytes actually written are never counted.
-            totalActualBytes += declared;
-            if (totalActualBytes > maxTotalBytes)
+            // Declared sizes are totalled first, so an archive that admits its size is refused
+            // before it is written; the copy below counts the bytes actually written.
+            totalDeclaredBytes += declared;
+            if (totalDeclaredBytes > maxTotalBytes)
                 throw new InvalidDataException($"Archive '{zipPath}' expands past the {maxTotalBytes} byte total cap.");
 
             Directory.CreateDirectory(Path.GetDirectoryName(entryPath)!);
-            // With overwrite enabled, files already in the destination are replaced in place, not
-            // staged.
-            entry.ExtractToFile(entryPath, overwrite: true);
+            // Files already in the destination are replaced in place, not staged. The entry keeps
+            // its Unix permissions and time, as ExtractToFile would give it.
+            var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+            if (!OperatingSystem.IsWindows() && (UnixFileMode)(entry.ExternalAttributes >> 16 & 0x1FF) is var mode && mode != UnixFileMode.None)
+                options.UnixCreateMode = mode;
+            using (var input = entry.Open())
+            using (var output = new FileStream(entryPath, options))
+            {
+                var buffer = new byte[81920]; long written = 0; int read;
+                while ((read = input.Read(buffer)) > 0)
+                {
+                    written += read;
+                    totalActualBytes += read;
+                    if (written > maxEntryBytes)
+                        throw new InvalidDataException($"Archive entry '{entry.FullName}' expands past the {maxEntryBytes} per-file cap.");
+                    if (totalActualBytes > maxTotalBytes)
+                        throw new InvalidDataException($"Archive '{zipPath}' expands past the {maxTotalBytes} byte total cap.");
+                    output.Write(buffer, 0, read);
+                }
+            }
+            File.SetLastWriteTime(entryPath, entry.LastWriteTime.DateTime);
         }
     }
 

@@ -114,14 +114,13 @@ internal static class ServersCatalog
         var fetched = await TryFetchAsync(config.ServersUrl, ct).ConfigureAwait(false);
         if (fetched is not null)
         {
-            // The raw text is cached before parsing, so even a catalog this build rejects replaces
-            // the previous cache.
-            TryWriteCache(cachePath, fetched);
             var liveCatalog = Parse(fetched);
             // An empty parse falls through to the cache and bundled files instead of leaving the
             // user with no servers.
             if (liveCatalog.Targets.Count > 0)
             {
+                // Only a catalog this build accepts replaces the previous cache.
+                TryWriteCache(cachePath, fetched);
                 return liveCatalog;
             }
         }

@@ -189,9 +189,9 @@ internal sealed class WebViewUi : ILauncherView, IDisposable
             // window fits the work area.
             double rasterization = form.DeviceDpi / 96.0;
             var scale = ResolveFitScale(form, rasterization);
-            // Example: scale 0.9 gives a 1080x693 client area.
-            int width = (int)Math.Round(DesignWidth * scale);
-            int height = (int)Math.Round(DesignHeight * scale);
+            // Example: scale 0.9 gives a 1080x693 client area at 100% DPI, 1620x1040 at 150%.
+            int width = (int)Math.Round(DesignWidth * scale * rasterization);
+            int height = (int)Math.Round(DesignHeight * scale * rasterization);
 
             // Clear any prior size constraints first so the new client size is not clamped
             // by the previous fit.

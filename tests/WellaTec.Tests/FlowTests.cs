@@ -49,6 +49,21 @@ public sealed class FlowTests : IDisposable
         Assert.Equal(0, JsonDocument.Parse(run).RootElement.GetProperty("exitCode").GetInt32());
     }
 
+    [Fact]
+    public async Task ALiveCatalogThisBuildCannotReadLeavesTheCachedOneInUse()
+    {
+        _host.Publish(new ClientRelease("1.0.0"));
+        var layout = _box.Layout;
+        var cached = _host.Files["/servers.json"];
+        await ServersCatalog.ResolveAsync(layout, Config(_host.Url));
+        _host.Files["/servers.json"] = """{"schemaVersion":1,"targets":["""u8.ToArray();
+
+        var (targets, _) = await ServersCatalog.ResolveAsync(layout, Config(_host.Url));
+
+        Assert.Equal(("Main", "127.0.0.1"), (targets[0].Name, targets[0].Host));
+        Assert.Equal(cached, File.ReadAllBytes(Path.Combine(layout.CacheDir, "servers.json")));
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
