@@ -105,7 +105,7 @@ internal static partial class InstalledVersionRetention
                 layout.InstallLockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             // Keeping the current-selection file open with read-only sharing stops it being
             // rewritten while pruning, and the version is checked again under the lock.
-            using var current_handle = new FileStream(
+            using var currentHandle = new FileStream(
                 layout.CurrentFile, FileMode.Open, FileAccess.Read, FileShare.Read);
             if (!string.Equals(layout.ReadCurrentVersion(), current, StringComparison.Ordinal))
                 throw new IOException("Active selection changed; cleanup deferred.");

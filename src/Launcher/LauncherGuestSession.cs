@@ -67,10 +67,10 @@ internal static class LauncherGuestSession
             }
             // Re-read from disk so that both a freshly written and a pre-existing shared profile
             // are checked for an empty token.
-            var candidate2 = Read<Profile>(shared);
-            if (candidate2 is null || string.IsNullOrWhiteSpace(candidate2.Token)) return false;
+            var profile = Read<Profile>(shared);
+            if (profile is null || string.IsNullOrWhiteSpace(profile.Token)) return false;
             if (!string.IsNullOrWhiteSpace(version))
-                Write(layout.VersionDir(version), "guest.json", candidate2);
+                Write(layout.VersionDir(version), "guest.json", profile);
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)

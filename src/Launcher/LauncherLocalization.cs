@@ -103,9 +103,9 @@ internal static class LauncherLocalization
         // Anything Normalize rejects becomes English. CurrentLanguage therefore always holds one
         // of the three constants, never the raw argument.
         CurrentLanguage = Normalize(tag) ?? English;
-        // CurrentLanguage is set before the table is swapped. The switch covers every value line
-        // 67 can produce, and the default arm keeps English as the table for any tag without its
-        // own case.
+        // CurrentLanguage is set before the table is swapped. The switch covers every value the
+        // line above can produce, and the default arm keeps English as the table for any tag
+        // without its own case.
         s_active = CurrentLanguage switch
         {
             Turkish => TurkishTable,
@@ -175,14 +175,14 @@ internal static class LauncherLocalization
         if (string.IsNullOrWhiteSpace(localeName)) return English;
         // Trimmed only. Case is handled by the OrdinalIgnoreCase comparisons below, not by
         // lowercasing.
-        string lower = localeName.Trim();
+        string trimmed = localeName.Trim();
         // This is a prefix test on the raw name, not the split-and-compare used by Normalize.
         // "tr-TR" and "TR" both give Turkish, and so does any name that merely begins with those
         // two letters.
-        if (lower.StartsWith(Turkish, StringComparison.OrdinalIgnoreCase)) return Turkish;
+        if (trimmed.StartsWith(Turkish, StringComparison.OrdinalIgnoreCase)) return Turkish;
         // Turkish is tested first, but no locale name starts with both prefixes, so the order of
         // these two checks has no effect on the result.
-        if (lower.StartsWith(French, StringComparison.OrdinalIgnoreCase)) return French;
+        if (trimmed.StartsWith(French, StringComparison.OrdinalIgnoreCase)) return French;
         // Every locale that is neither Turkish nor French, for example "de-DE", lands on English.
         return English;
     }

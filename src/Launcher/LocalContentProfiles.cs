@@ -25,11 +25,11 @@ internal sealed class LocalContentProfiles
     public FileStream AcquireLease() => new(Safe(".registry.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
     public IReadOnlyList<LocalContentProfile> List()
     {
-        var channels = Safe("worlds");
-        if (!Directory.Exists(channels)) return [];
+        var worlds = Safe("worlds");
+        if (!Directory.Exists(worlds)) return [];
         // Any folder under worlds whose name is not an N-format GUID makes the whole listing
         // throw. A folder without profile.json is silently omitted.
-        return Directory.EnumerateDirectories(channels)
+        return Directory.EnumerateDirectories(worlds)
             .Select(path => Guid.TryParseExact(Path.GetFileName(path), "N", out var id)
                 ? Load(id)
                 : throw new InvalidDataException("Invalid local profile directory."))
@@ -213,9 +213,9 @@ internal sealed class LocalContentProfiles
         var manifest = StudioBundle.TryRead(bytes)?.Manifest ?? throw new InvalidDataException("Candidate identity is missing.");
         // A stored candidate is accepted when either the bundle bytes hash to its id, or the
         // manifest's package hash equals the id and the bundle has no companions or extensions.
-        bool package = string.Equals(Convert.ToHexStringLower(SHA256.HashData(bytes)), id, StringComparison.OrdinalIgnoreCase);
-        bool staticData = string.Equals(manifest.PackageSha256, id, StringComparison.OrdinalIgnoreCase) && manifest.Companions.Length == 0 && (manifest.Extensions is null || manifest.Extensions.Count == 0);
-        if (!package && !staticData) throw new InvalidDataException("Stored bundle no longer matches its candidate identity.");
+        bool bundleMatches = string.Equals(Convert.ToHexStringLower(SHA256.HashData(bytes)), id, StringComparison.OrdinalIgnoreCase);
+        bool packageMatches = string.Equals(manifest.PackageSha256, id, StringComparison.OrdinalIgnoreCase) && manifest.Companions.Length == 0 && (manifest.Extensions is null || manifest.Extensions.Count == 0);
+        if (!bundleMatches && !packageMatches) throw new InvalidDataException("Stored bundle no longer matches its candidate identity.");
         return manifest;
     }
     private bool ValidateCandidate(string id)

@@ -71,12 +71,12 @@ public static class GraphicsAdapterIdentity
         if (!OperatingSystem.IsWindows() || string.IsNullOrWhiteSpace(adapter)) return null;
         try
         {
-            using var class_ = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
+            using var displayClass = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
             string? match = null;
             // Only four-digit numeric subkeys are device instances; others are skipped.
-            foreach (string name in class_?.GetSubKeyNames() ?? Array.Empty<string>()) if (name.Length == 4 && int.TryParse(name, out _))
+            foreach (string name in displayClass?.GetSubKeyNames() ?? Array.Empty<string>()) if (name.Length == 4 && int.TryParse(name, out _))
                 {
-                    using var key = class_?.OpenSubKey(name);
+                    using var key = displayClass?.OpenSubKey(name);
                     if (!string.Equals(key?.GetValue("DriverDesc") as string, adapter, StringComparison.OrdinalIgnoreCase)) continue;
                     string? value = key?.GetValue("DriverVersion") as string;
                     // Two matching adapters with different driver versions, or one without a
@@ -96,11 +96,11 @@ public static class GraphicsAdapterIdentity
         if (!OperatingSystem.IsWindows() || string.IsNullOrWhiteSpace(adapter)) return false;
         try
         {
-            using var class_ = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
+            using var displayClass = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
             var active = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string name in class_?.GetSubKeyNames() ?? Array.Empty<string>()) if (name.Length == 4 && int.TryParse(name, out _))
+            foreach (string name in displayClass?.GetSubKeyNames() ?? Array.Empty<string>()) if (name.Length == 4 && int.TryParse(name, out _))
                 {
-                    using var key = class_?.OpenSubKey(name);
+                    using var key = displayClass?.OpenSubKey(name);
                     if (key?.GetValue("DriverDesc") is string desc && !string.IsNullOrWhiteSpace(desc) && !IsSoftwareAdapter(desc)) active.Add(desc);
                 }
             // True only when exactly one non-software adapter is listed and it is the given one.

@@ -28,16 +28,16 @@ public static class StudioInstallation
     {
         var manifest = JsonSerializer.Deserialize<EditorBuildManifest>(File.ReadAllBytes(EditorBuildManifest.ContainedFile(directory, EditorBuildManifest.FileName)), EditorBuildManifest.Json);
         if (manifest is not { SchemaVersion: 1, Identity: not null, Files: not null }) throw new InvalidDataException("Unsupported editor build manifest.");
-        var counts = new Counts { seen = new HashSet<string>(StringComparer.Ordinal) { EditorBuildManifest.FileName } };
+        var counts = new Counts { Seen = new HashSet<string>(StringComparer.Ordinal) { EditorBuildManifest.FileName } };
         foreach (var file in manifest.Files)
         {
             var path = file is null ? null : EditorBuildManifest.ContainedFile(directory, file.Path);
             // A listed file is refused when missing, listed twice, or different in size or digest.
-            if (path is null || !EditorBuildManifest.Hash(file!.Sha256) || !counts.seen.Add(file.Path) || !File.Exists(path) || new FileInfo(path).Length != file.ByteSize || EditorBuildManifest.FileDigest(path) != file.Sha256)
+            if (path is null || !EditorBuildManifest.IsHash(file!.Sha256) || !counts.Seen.Add(file.Path) || !File.Exists(path) || new FileInfo(path).Length != file.ByteSize || EditorBuildManifest.FileDigest(path) != file.Sha256)
                 throw new InvalidDataException($"Editor file {file?.Path} differs from its build manifest.");
         }
-        var root = new Root { root = Path.GetFullPath(directory) };
-        Validate(root.root, ref root, ref counts);
+        var root = new Root { FullPath = Path.GetFullPath(directory) };
+        Validate(root.FullPath, ref root, ref counts);
         return manifest;
     }
     private static void Validate(string directory, ref Root root, ref Counts counts)
@@ -46,19 +46,19 @@ public static class StudioInstallation
         {
             // Node count covers directories and files together and is capped at 20000; any reparse
             // point aborts the walk.
-            if (++counts.nodes > 20000 || (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException();
+            if (++counts.Nodes > 20000 || (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException();
             if (Directory.Exists(path)) Validate(path, ref root, ref counts);
             else
             {
-                var relative = Path.GetRelativePath(root.root, path).Replace('\\', '/');
+                var relative = Path.GetRelativePath(root.FullPath, path).Replace('\\', '/');
                 // Every file except the install manifest must be listed in the seen set, and at
                 // most 10000 such files are allowed.
-                if (relative != "studio-install-manifest.json" && (++counts.count > 10000 || !counts.seen.Contains(relative))) throw new InvalidDataException();
+                if (relative != "studio-install-manifest.json" && (++counts.Files > 10000 || !counts.Seen.Contains(relative))) throw new InvalidDataException();
             }
         }
     }
-    private struct Root { public string root; }
-    private struct Counts { public int nodes, count; public HashSet<string> seen; }
+    private struct Root { public string FullPath; }
+    private struct Counts { public int Nodes, Files; public HashSet<string> Seen; }
 }
 public sealed record EditorBuildIdentity(string State, string BuildId, string SourceRevision, string UiDigest, string CoreHash, string HostHash, string SchemaHash, string OperationsHash, string Code)
 {
@@ -82,7 +82,7 @@ public sealed record EditorBuildManifest(int SchemaVersion, EditorBuildIdentity 
     /// <summary>
     /// Accepts only lowercase hex, matching the output of Convert.ToHexStringLower.
     /// </summary>
-    internal static bool Hash(string value) => value is { Length: 64 } && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
+    internal static bool IsHash(string value) => value is { Length: 64 } && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     public static string ContainedFile(string root, string relative)
     {
