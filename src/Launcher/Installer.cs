@@ -38,10 +38,11 @@ internal static class Installer
         Directory.CreateDirectory(staged);
         // Extraction happens in staging, so a rejected or oversized archive never touches the live
         // version directory.
-        SafeZip.ExtractWithBudget(zipPath, staged, 8L * 1024 * 1024 * 1024, 4L * 1024 * 1024 * 1024, 200_000, 1000);
+        SafeZip.ExtractWithBudget(zipPath, staged, SafeZip.DefaultMaxTotalBytes, SafeZip.DefaultMaxEntryBytes,
+            SafeZip.DefaultMaxEntryCount, SafeZip.DefaultMaxCompressionRatio);
         // The inventory name is reserved for retention bookkeeping, so an archive that ships its
         // own copy is refused before anything can read it as inventory.
-        var reservedInventory = Path.Combine(staged, ".aldeto-install-files.json");
+        var reservedInventory = Path.Combine(staged, InstalledVersionRetention.InventoryName);
         if (File.Exists(reservedInventory) || Directory.Exists(reservedInventory))
             throw new InvalidDataException("Archive contains reserved install inventory.");
         prepareExtracted?.Invoke(staged);

@@ -47,7 +47,7 @@ internal sealed class LocalContentProfiles
     public LocalProfileResult Import(string bundlePath)
     {
         using var lease = AcquireLease();
-        if (new FileInfo(bundlePath).Length > 268435456L)
+        if (new FileInfo(bundlePath).Length > StudioBundle.MaximumBytes)
             return new("archive_too_large", "Package exceeds the local import limit.");
         var bytes = File.ReadAllBytes(bundlePath);
         var studio = StudioBundle.TryRead(bytes);
@@ -207,8 +207,8 @@ internal sealed class LocalContentProfiles
     {
         ValidateId(id);
         var bundlePath = Safe("candidates", id, "bundle.zip");
-        // 268435456 bytes is 256 MiB, the same limit applied at import.
-        if (new FileInfo(bundlePath).Length > 268435456L) throw new InvalidDataException("Stored Studio bundle exceeds its size limit.");
+        // StudioBundle.MaximumBytes, 256 MiB, is the same limit applied at import.
+        if (new FileInfo(bundlePath).Length > StudioBundle.MaximumBytes) throw new InvalidDataException("Stored Studio bundle exceeds its size limit.");
         var bytes = File.ReadAllBytes(bundlePath);
         var manifest = StudioBundle.TryRead(bytes)?.Manifest ?? throw new InvalidDataException("Candidate identity is missing.");
         // A stored candidate is accepted when either the bundle bytes hash to its id, or the
@@ -275,7 +275,7 @@ internal sealed class LocalContentProfiles
             // CreateNew makes extraction fail rather than overwrite a file already written.
             using var input = entry.Open(); using var file = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             // The 256 MiB cap counts inflated bytes across all entries together, not per entry.
-            int read; while ((read = input.Read(buffer)) > 0) { total += read; if (total > 268435456L) throw new InvalidDataException("Gameplay archive inflates beyond the local limit."); file.Write(buffer, 0, read); }
+            int read; while ((read = input.Read(buffer)) > 0) { total += read; if (total > StudioBundle.MaximumBytes) throw new InvalidDataException("Gameplay archive inflates beyond the local limit."); file.Write(buffer, 0, read); }
             file.Flush(true);
         }
     }

@@ -88,10 +88,10 @@ internal static class SelfUpdate
         SafeZip.ExtractWithBudget(
             zip,
             staging,
-            maxTotalBytes: 8L * 1024 * 1024 * 1024,
-            maxEntryBytes: 4L * 1024 * 1024 * 1024,
-            maxEntryCount: 200_000,
-            maxCompressionRatio: 1000);
+            maxTotalBytes: SafeZip.DefaultMaxTotalBytes,
+            maxEntryBytes: SafeZip.DefaultMaxEntryBytes,
+            maxEntryCount: SafeZip.DefaultMaxEntryCount,
+            maxCompressionRatio: SafeZip.DefaultMaxCompressionRatio);
 
         // The script lives beside staging, outside the install directory, so the copy never
         // overwrites the running script.
