@@ -73,7 +73,7 @@ internal static class ManagedContentRepair
                 var rel = path[prefix.Length..]; var target = Resolve(stage, rel);
                 // A duplicate relative path or a Unix symlink mode in the high attribute bits
                 // makes the archive ambiguous, so it is rejected.
-                if (!seen.Add(rel) || ((int)entry.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new InvalidDataException("Ambiguous or linked content archive entry.");
+                if (!seen.Add(rel) || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new InvalidDataException("Ambiguous or linked content archive entry.");
                 // The limits are 8192 files and 128 MiB declared per entry. The loop below also
                 // counts bytes actually written, because declared lengths cannot be trusted.
                 if (seen.Count > 8192 || entry.Length > 128L << 20) throw new InvalidDataException("Managed content exceeds extraction limits.");

@@ -322,8 +322,7 @@ internal sealed class WebViewUi : ILauncherView, IDisposable
                     {
                     }
 
-                    EventHandler<CoreWebView2NavigationCompletedEventArgs>? onNav = null;
-                    onNav = (_, args) =>
+                    _web.NavigationCompleted += (_, args) =>
                     {
                         // ApplyFit runs after each successful navigation, so reloads re-send the
                         // scale.
@@ -339,7 +338,6 @@ internal sealed class WebViewUi : ILauncherView, IDisposable
                             _ready.TrySetResult(false);
                         }
                     };
-                    _web.NavigationCompleted += onNav;
 
                     core.Navigate("https://" + VirtualHost + "/index.html");
                 }
