@@ -1,4 +1,4 @@
-// The libraries' calls that the launcher does not make (J17), in one short run:
+// The libraries' calls that the launcher does not make, in one short run:
 //   LibraryExample PACKAGE.zip
 //       wraps a gameplay package as a Studio bundle (StudioBundle.Create, TryRead, AuthoringHash) and writes it
 //       beside the package as PACKAGE.studio.zip, ready for the launcher's import; then shows a graphics

@@ -1,7 +1,7 @@
 namespace BrileTec.Launcher;
 
 /// <summary>
-/// The character list and its actions (J11), for the GUI: online rows of the current identity
+/// The character list and its actions, for the GUI: online rows of the current identity
 /// (cached for offline use) and the local solo characters, in one list.
 /// </summary>
 internal static class LauncherCharacters

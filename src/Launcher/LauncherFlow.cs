@@ -146,7 +146,7 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
         return false;
     }
 
-    /// <summary>Step 7: the verified zip (cached or downloaded), the staged install, cache pruning.</summary>
+    /// <summary>The verified zip (cached or downloaded), the staged install, cache pruning.</summary>
     public async Task<bool> InstallAsync(InstallLayout layout, ResolvedLauncherConfig channel, LauncherManifest manifest)
     {
         var zip = await EnsureZipAsync(layout, channel, manifest, manifest.Sha256 ?? "");
@@ -191,7 +191,7 @@ internal sealed class LauncherFlow(ILauncherView view, ResolvedLauncherConfig co
         }
     }
 
-    /// <summary>Step 8: verify the installed files against the repair manifest and restore what differs.</summary>
+    /// <summary>Verify the installed files against the repair manifest and restore what differs.</summary>
     public async Task<RepairReport> RepairAsync(InstallLayout layout, ResolvedLauncherConfig channel, LauncherManifest manifest, string installed)
     {
         Phase?.Invoke(LauncherPhase.Verifying);

@@ -2,7 +2,7 @@ using BrileTec.Shared.Distribution;
 
 namespace BrileTec.Launcher;
 
-/// <summary>Who plays before a launch (JOBS.md step 9): local, a signed-in account, or a guest.</summary>
+/// <summary>Who plays before a launch: local, a signed-in account, or a guest.</summary>
 internal static class LauncherIdentityFlow
 {
     private const int SignInAttempts = 5;

@@ -6,7 +6,7 @@ using L = BrileTec.Launcher.LauncherLocalization;
 namespace BrileTec.Launcher;
 
 /// <summary>
-/// Local worlds (J15): the profile registry under the launcher's local data, validated and played
+/// Local worlds: the profile registry under the launcher's local data, validated and played
 /// by the installed game client. Every result carries a message the page can show as it is.
 /// </summary>
 internal sealed class LocalWorlds

@@ -1,4 +1,4 @@
-/* Client-managed full content files (Fase1+) must never follow generic stale cleanup. 
+/* Client-managed full content files (GameData/Phase1) must never follow generic stale cleanup. 
    Only the current manifest-bound file set is retained for that subtree. */
 
 using System.IO.Compression;

@@ -7,7 +7,7 @@ using L = BrileTec.Launcher.LauncherLocalization;
 namespace BrileTec.Launcher;
 
 /// <summary>
-/// Open Studio (J16): installs the release the client manifest's <c>studio</c> entry names into
+/// Open Studio: installs the release the client manifest's <c>studio</c> entry names into
 /// root/&lt;release sha256&gt;, selects it through current-build.txt and starts the editor. A
 /// release is installed only after its download matches the size and SHA-256 the manifest names
 /// and its files match its editor-build.json; anything else leaves the installations untouched.

@@ -6,7 +6,7 @@ using L = BrileTec.Launcher.LauncherLocalization;
 
 namespace WellaTec.Tests;
 
-/// <summary>Issue 3: the console flow against a download host on 127.0.0.1, the branches it decides, the run log.</summary>
+/// <summary>The console flow against a download host on 127.0.0.1, the branches it decides, the run log.</summary>
 public sealed class FlowTests : IDisposable
 {
     private static readonly ServerTarget Target = new("main", "Main", "127.0.0.1", 7777);

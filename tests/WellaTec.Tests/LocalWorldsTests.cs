@@ -7,7 +7,7 @@ using Talnodor.AldetoEditor.Studio;
 
 namespace WellaTec.Tests;
 
-/// <summary>Local worlds from Studio bundles (J15) and Open Studio (J16), with a stand-in client script and an in-test release host.</summary>
+/// <summary>Local worlds from Studio bundles and Open Studio, with a stand-in client script and an in-test release host.</summary>
 public sealed class LocalWorldsTests : IDisposable
 {
     private const UnixFileMode Executable = (UnixFileMode)0b111_101_101, Plain = (UnixFileMode)0b110_100_100;

@@ -5,7 +5,7 @@ using L = BrileTec.Launcher.LauncherLocalization;
 
 namespace WellaTec.Tests;
 
-/// <summary>Issue 2: the program's start, the first-run install prompt, and the rules they rest on.</summary>
+/// <summary>The program's start, the first-run install prompt, and the rules they rest on.</summary>
 public sealed class StartTests : IDisposable
 {
     private readonly SandboxProfile _box = new();
